@@ -1,0 +1,9 @@
+namespace ItemRoulette.Core
+{
+    public enum ModLanguage
+    {
+        Auto,
+        English,
+        Russian
+    }
+}
