@@ -6,15 +6,6 @@ using ItemRoulette.Configuration;
 
 namespace ItemRoulette.Core
 {
-    public enum CasinoBetType
-    {
-        StraightNumber,
-        Column1, Column2, Column3,
-        Dozen1_12, Dozen13_24, Dozen25_36,
-        Low1_18, High19_36,
-        Even, Odd, Red, Black
-    }
-
     public struct RoulettePocket
     {
         public int Number;
