@@ -53,6 +53,11 @@ namespace UnityEngine
         public override string ToString() => name ?? GetType().Name;
     }
 
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
     public class Component : Object
     {
         internal GameObject go;
