@@ -6,6 +6,7 @@
 using BepInEx;
 using ItemRoulette.Artifacts;
 using ItemRoulette.Configuration;
+using ItemRoulette.Core;
 using ItemRoulette.Core.Modules;
 
 namespace ItemRoulette

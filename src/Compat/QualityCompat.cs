@@ -275,7 +275,7 @@ namespace ItemRoulette.Compat
             return itemIndex;
         }
 
-        public static Color GetQualityColor(QualityTierCompat tier)
+        public static Color GetQualityColor(this QualityTierCompat tier)
         {
             switch (tier)
             {
@@ -576,9 +576,9 @@ namespace ItemRoulette.Compat
         /// <summary>
         /// Gets all active LowerPricedChests (of every quality tier) and SaleStar stacks in the player's inventory.
         /// </summary>
-        public static List<(ItemIndex index, int count, QualityTierCompat tier)> GetActiveSaleStarsInInventory(Inventory inventory)
+        public static List<(ItemIndex Index, int Count, QualityTierCompat Quality)> GetActiveSaleStarsInInventory(Inventory inventory)
         {
-            var results = new List<(ItemIndex index, int count, QualityTierCompat tier)>();
+            var results = new List<(ItemIndex Index, int Count, QualityTierCompat Quality)>();
             if (inventory == null) return results;
 
             var baseSaleStar = ItemCatalog.FindItemIndex("LowerPricedChests");

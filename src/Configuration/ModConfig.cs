@@ -16,6 +16,10 @@ namespace ItemRoulette.Configuration
         public static ConfigEntry<float> AutoSpinDelay { get; private set; }
         public static ConfigEntry<bool> ShowChanceWidgetInUI { get; private set; }
         public static ConfigEntry<bool> EnableItemDescriptionAdditions { get; private set; }
+        public static ConfigEntry<float> UiScale { get; private set; }
+        public static ConfigEntry<float> UiScaleRoulette { get; private set; }
+        public static ConfigEntry<float> UiScaleWindows { get; private set; }
+        public static ConfigEntry<float> UiScaleToasts { get; private set; }
 
         // 00b. Client - Controls & Hotkeys
         public static ConfigEntry<KeyboardShortcut> Hotkey { get; private set; }
@@ -346,6 +350,10 @@ namespace ItemRoulette.Configuration
             AutoSpinDelay = config.Bind("00a. Client - General & UI", "AutoSpinDelay", 0.8f, "Пауза в секундах между завершением предыдущей крутки и запуском следующей в режиме авто-рулетки.");
             ShowChanceWidgetInUI = config.Bind("00a. Client - General & UI", "ShowChanceWidgetInUI", true, "Отображать ли цветной виджет актуальных шансов Хаоса (Удача / Бедствие) в интерфейсе рулетки.");
             EnableItemDescriptionAdditions = config.Bind("00a. Client - General & UI", "EnableItemDescriptionAdditions", true, "Добавлять ли к описаниям ванильных предметов подсказки об их новых механиках в ItemRoulette (Затяжное одиночество, Кукла шанса, Звезда скидок, Клевер, Чистота).");
+            UiScale = config.Bind("00a. Client - General & UI", "UiScale", 1.0f, "Общий масштаб интерфейса мода (1 = 100%).");
+            UiScaleRoulette = config.Bind("00a. Client - General & UI", "UiScaleRoulette", 1.0f, "Масштаб окна рулетки относительно общего масштаба (1 = 100%).");
+            UiScaleWindows = config.Bind("00a. Client - General & UI", "UiScaleWindows", 1.0f, "Масштаб окон журнала событий и админ-меню относительно общего масштаба (1 = 100%).");
+            UiScaleToasts = config.Bind("00a. Client - General & UI", "UiScaleToasts", 1.0f, "Масштаб всплывающих уведомлений относительно общего масштаба (1 = 100%).");
 
         // 00b. Client - Controls & Hotkeys
             Hotkey = config.Bind("00b. Client - Controls & Hotkeys", "Hotkey", new KeyboardShortcut(KeyCode.B), "Горячая клавиша для открытия и прокрутки стандартной рулетки предметов (по умолчанию B).");

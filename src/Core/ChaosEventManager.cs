@@ -1210,7 +1210,7 @@ namespace ItemRoulette.Core
 
             var action = new ClientEventMessage
             {
-                kind = ClientEventKind.MandatoryLunarVoidSpin
+                kind = (byte)ClientEventKind.MandatoryLunarVoidSpin
             };
 
             ServerEvents.SendToTarget(master, action);

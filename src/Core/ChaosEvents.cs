@@ -41,6 +41,17 @@ namespace ItemRoulette.Core
             set { DescriptionRu = value; DescriptionEn = value; }
         }
 
+        public void SetDescriptionFromToken(string token, params object[] args)
+        {
+            SetDescription(Localization.FormatForLang("ru", token, args), Localization.FormatForLang("en", token, args));
+        }
+
+        public void SetDescription(string ru, string en)
+        {
+            DescriptionRu = ru;
+            DescriptionEn = en;
+        }
+
         public Color Color { get; set; }
         public string SoundName { get; set; } = "";
 

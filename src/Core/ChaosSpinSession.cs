@@ -40,6 +40,7 @@ namespace ItemRoulette.Core
     public enum ChaosPolarity
     {
         None,
+        Neutral = None,
         Good,
         Bad
     }

@@ -168,6 +168,24 @@ namespace ItemRoulette.Core
             return Format(token, args);
         }
         /// <summary>
+        /// Форматированная строка по токену на указанном языке (ru, иначе en, иначе сам токен).
+        /// </summary>
+        public static string FormatForLang(string lang, string token, params object[] args)
+        {
+            string text;
+            bool ru = lang != null && lang.StartsWith("ru", StringComparison.OrdinalIgnoreCase);
+            if (!(ru && _fallbackTokensRu.TryGetValue(token, out text)) && !_fallbackTokensEn.TryGetValue(token, out text))
+                text = token;
+            try
+            {
+                return string.Format(text, args);
+            }
+            catch
+            {
+                return text;
+            }
+        }
+        /// <summary>
         /// Форматированная строка с форматом для каждой локали
         /// </summary>
         public static string Format(string ru, string en, params object[] args)

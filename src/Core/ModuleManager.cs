@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ItemRoulette.Core.Modules;
 using RoR2;
 using UnityEngine.SceneManagement;
 

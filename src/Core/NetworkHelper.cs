@@ -157,3 +157,8 @@ namespace ItemRoulette.Core
         }
     }
 }
+
+// ChaosEventManager imports this namespace; the plug-in's network classes above stay in ItemRoulette.Core.
+namespace ItemRoulette.Networking
+{
+}

@@ -164,6 +164,14 @@ namespace ItemRoulette.Core
             }
             return null;
         }
+
+        /// <summary>
+        /// Снаряжение в активном слоте инвентаря, иначе EquipmentIndex.None.
+        /// </summary>
+        public static EquipmentIndex GetStoredEquipmentIndex(Inventory inventory)
+        {
+            return inventory != null ? inventory.currentEquipmentIndex : EquipmentIndex.None;
+        }
     }
 
     /// <summary>

@@ -17,7 +17,9 @@ namespace ItemRoulette.Core
         Column1,
         Column2,
         Column3,
-        StraightNumber
+        StraightNumber,
+        Life,
+        DozenLines
     }
 
     public enum RouletteColor

@@ -163,7 +163,7 @@ namespace ItemRoulette.Hooks
                         {
                             if (entry.Count <= 0) continue;
 
-                            ItemIndex consumedIndex = QualityCompat.GetConsumedSaleStarIndex(entry.Quality);
+                            ItemIndex consumedIndex = QualityCompat.GetConsumedSaleStarIndex(entry.Index);
                             if (consumedIndex == ItemIndex.None)
                             {
                                 consumedIndex = lowerPricedChestsConsumedIndex;
@@ -208,7 +208,7 @@ namespace ItemRoulette.Hooks
             {
                 if (entry.Count <= 0) continue;
 
-                ItemIndex consumedIndex = QualityCompat.GetConsumedSaleStarIndex(entry.Quality);
+                ItemIndex consumedIndex = QualityCompat.GetConsumedSaleStarIndex(entry.Index);
                 if (consumedIndex == ItemIndex.None)
                 {
                     consumedIndex = lowerPricedChestsConsumedIndex;

@@ -81,7 +81,7 @@ namespace ItemRoulette.Hooks
 
                 ServerEvents.SendToAll(new ClientEventMessage
                 {
-                    kind = ClientEventKind.HostConfigSync,
+                    kind = (byte)ClientEventKind.SyncConfig,
                     flags = flags
                 });
 
@@ -95,7 +95,7 @@ namespace ItemRoulette.Hooks
 
         public static void ApplyVoidHealthPenaltyServer(CharacterMaster master, string itemName)
         {
-            CursePenaltyHooks.ApplyCursePenaltyServer(master, itemName, isVoidCoin: false);
+            CursePenaltyHooks.ApplyCursePenaltyServer(master, itemName, isLunar: false);
         }
 
         public static CharacterMaster FindMaster(uint masterNetId, string safeName, CharacterMaster senderHint = null)
@@ -182,7 +182,7 @@ namespace ItemRoulette.Hooks
                     int maxQ = (parts.Length >= 7 && int.TryParse(parts[6], out int mq)) ? mq : 100;
                     if (m != null && Enum.IsDefined(typeof(ChaosEventType), (ChaosEventType)chaosType))
                     {
-                        var entry = ItemPoolHelper.RollRandomEntry(m: m) ?? ItemPoolHelper.CreateEntry(PickupCatalog.FindPickupIndex(RoR2Content.Items.Syringe.itemIndex), RouletteTierType.Common);
+                        var entry = ItemPoolHelper.RollRandomEntry(master: m) ?? ItemPoolHelper.CreateEntry(PickupCatalog.FindPickupIndex(RoR2Content.Items.Syringe.itemIndex), RouletteTierType.Common);
                         ChaosEventManager.ExecuteEvent(m, (ChaosEventType)chaosType, entry, maxQ);
                     }
                 }
@@ -247,7 +247,7 @@ namespace ItemRoulette.Hooks
                 case "GrantSpectral":
                     if (target.inventory != null)
                     {
-                        var entry = ItemPoolHelper.RollRandomEntry(m: target);
+                        var entry = ItemPoolHelper.RollRandomEntry(master: target);
                         if (entry?.PickupDef != null)
                         {
                             RouletteManager.Instance.GrantSpectralItems(target, entry.PickupDef.itemIndex, param > 0 ? param : 5);
@@ -257,7 +257,7 @@ namespace ItemRoulette.Hooks
                 case "GrantTemp":
                     if (target.inventory != null)
                     {
-                        var entry = ItemPoolHelper.RollRandomEntry(m: target);
+                        var entry = ItemPoolHelper.RollRandomEntry(master: target);
                         if (entry?.PickupDef != null)
                         {
                             RouletteManager.Instance.GrantTemporaryItems(target, entry.PickupDef.itemIndex, param > 0 ? param : 10, 60f);
@@ -268,7 +268,7 @@ namespace ItemRoulette.Hooks
                     if (Enum.IsDefined(typeof(ChaosEventType), (ChaosEventType)param))
                     {
                         var t = (ChaosEventType)param;
-                        var entry = ItemPoolHelper.RollRandomEntry(m: target) ?? ItemPoolHelper.CreateEntry(PickupCatalog.FindPickupIndex(RoR2Content.Items.Syringe.itemIndex), RouletteTierType.Common);
+                        var entry = ItemPoolHelper.RollRandomEntry(master: target) ?? ItemPoolHelper.CreateEntry(PickupCatalog.FindPickupIndex(RoR2Content.Items.Syringe.itemIndex), RouletteTierType.Common);
                         entry.ChaosEvent = t;
                         var def = ChaosEventManager.GetDefinition(t);
                         entry.ChaosPolarity = def != null ? def.Polarity : ChaosPolarity.Neutral;

@@ -47,6 +47,7 @@ namespace ItemRoulette.UI
         private int _voidRerollsUsed = 0;
 
         public bool IsAutoSpinActive { get; private set; }
+        public bool IsSpinningOrBannerOpen => _state == BannerState.Spinning || _state == BannerState.VoidDecision;
         private float _autoSpinHoldTimer;
         private bool _autoSpinHoldTriggered;
         private float _autoSpinCheckTimer;
