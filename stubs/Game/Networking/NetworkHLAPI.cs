@@ -70,7 +70,7 @@ namespace UnityEngine.Networking
         public static bool active { get; set; }
         public static readonly List<NetworkConnection> connections = new List<NetworkConnection>();
         public static NetworkConnection localConnection { get; internal set; }
-        internal static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
+        public static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         internal static readonly Dictionary<uint, GameObject> spawned = new Dictionary<uint, GameObject>();
 
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;

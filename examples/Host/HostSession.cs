@@ -1,0 +1,138 @@
+// The host's part for one session: loads the stand-in loader, the stand-in plug-ins asked for and
+// ItemRoulettePlugin, then runs one command a line and prints what the game shows. Tests drive the
+// same class.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using ItemRoulette.Core;
+using RoR2;
+using StandIn;
+using UnityEngine;
+
+namespace ItemRoulette.Host
+{
+    public sealed partial class HostSession : IDisposable
+    {
+        /// <summary>Commands that the job files (HostSession.*.cs) add beside the basic ones.</summary>
+        private static Dictionary<string, Action<HostSession, string[]>> _jobCommands;
+
+        private static bool AddCommand(string name, Action<HostSession, string[]> run)
+        {
+            (_jobCommands ??= new Dictionary<string, Action<HostSession, string[]>>())[name] = run;
+            return true;
+        }
+
+        private static readonly Dictionary<string, Type> StandInPlugins = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["R2API"] = typeof(R2API.ContentManagementPlugin),
+            ["RiskOfOptions"] = typeof(RiskOfOptions.RiskOfOptionsPlugin),
+        };
+
+        internal readonly TextWriter _out;
+
+        public BaseUnityPlugin Plugin { get; }
+
+        /// <param name="configRoot">The stand-in BepInEx root (config files); a fresh temp folder when null.</param>
+        public HostSession(TextWriter output, IEnumerable<string> with = null, string configRoot = null)
+        {
+            _out = output ?? TextWriter.Null;
+            World.Reset();
+            Paths.SetRoot(configRoot ?? Path.Combine(Path.GetTempPath(), "ItemRouletteHost-" + Guid.NewGuid().ToString("N")));
+            StandIn.Log.OnLine += line => _out.WriteLine(line);
+            foreach (var name in with ?? Enumerable.Empty<string>())
+            {
+                if (StandInPlugins.TryGetValue(name.Trim(), out var type)) Chainloader.LoadPlugin(type);
+                else _out.WriteLine($"unknown stand-in plug-in: {name}");
+            }
+            Plugin = Chainloader.LoadPlugin(typeof(ItemRoulettePlugin));
+            GameRun.OnRecord += (kind, text) => { if (kind != "sound") _out.WriteLine($"[{kind}] {text}"); };
+        }
+
+        /// <summary>Runs one command line; false when the session should end.</summary>
+        public bool Execute(string line)
+        {
+            var a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0 || a[0].StartsWith("#")) return true;
+            try
+            {
+                switch (a[0].ToLowerInvariant())
+                {
+                    case "quit": return false;
+                    case "run": GameRun.Start(a.Length > 1 ? int.Parse(a[1]) : 1); World.Step(); break;
+                    case "stage": GameRun.NextStage(); World.Step(); break;
+                    case "wait": World.Run(ParseFloat(a[1])); break;
+                    case "key": StandIn.Input.Press(ParseKey(a[1])); World.Run(0.1f); break;
+                    case "hold":
+                        StandIn.Input.Hold(ParseKey(a[1]));
+                        World.Run(ParseFloat(a[2]));
+                        StandIn.Input.Release(ParseKey(a[1]));
+                        World.Run(0.1f);
+                        break;
+                    case "click":
+                        World.Step();
+                        string text = string.Join(" ", a.Skip(1));
+                        if (!ScreenLog.Click(text)) _out.WriteLine($"nothing on screen reads \"{text}\"");
+                        World.Run(0.1f);
+                        break;
+                    case "screen":
+                        World.Step();
+                        foreach (var entry in ScreenLog.Dump()) _out.WriteLine(entry);
+                        break;
+                    case "status": foreach (var s in Status()) _out.WriteLine(s); break;
+                    case "money": Master(a[1]).money = uint.Parse(a[2]); World.Step(); break;
+                    case "artifact":
+                        if (!Interactables.SetArtifact(a[1], a[2] == "on")) _out.WriteLine($"no artifact {a[1]}");
+                        World.Step();
+                        break;
+                    default:
+                        if (_jobCommands != null && _jobCommands.TryGetValue(a[0].ToLowerInvariant(), out var run)) run(this, a);
+                        else _out.WriteLine($"unknown command: {a[0]}");
+                        break;
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            {
+                _out.WriteLine($"bad command: {line} ({e.Message})");
+            }
+            return true;
+        }
+
+        /// <summary>Players' state as the game holds it, with the plug-in's server-side roulette counters.</summary>
+        public IEnumerable<string> Status()
+        {
+            if (Run.instance == null) { yield return "no run"; yield break; }
+            yield return $"stage {Run.instance.stageClearCount + 1} ({UnityEngine.SceneManagement.SceneManager.GetActiveScene().name})";
+            for (int n = 1; n <= PlayerCharacterMasterController.instances.Count; n++)
+            {
+                var pc = GameRun.Player(n);
+                var m = pc.master;
+                var inv = m.inventory;
+                string items = string.Join(", ", inv.itemAcquisitionOrder.Select(i => $"{Language.GetString(ItemCatalog.GetItemDef(i).nameToken)} x{inv.GetItemCountEffective(i)}"));
+                var eq = EquipmentCatalog.GetEquipmentDef(inv.currentEquipmentIndex);
+                var st = RouletteManager.GetServerState(m);
+                yield return $"{pc.networkUser.userName}: money {m.money}, lunar coins {pc.networkUser.lunarCoins}, {(m.hasBody ? "alive" : "dead")}" +
+                             $", equipment {(eq != null ? Language.GetString(eq.nameToken) : "none")}, items [{items}]";
+                if (st != null)
+                    yield return $"  roulette: free {st.FreeRollsAvailable}, legendary {st.FreeLegendaryRollsAvailable}, uncommon {st.FreeUncommonRollsAvailable}, boss {st.FreeBossRollsAvailable}" +
+                                 $", equipment {st.FreeEquipmentRollsAvailable}, lunar {st.FreeLunarRollsAvailable}, void potential {st.FreeVoidPotentialRollsAvailable}, void {st.PendingVoidRollsAvailable}" +
+                                 $", solitude {st.SolitudeRollsAvailable}, paid this stage {st.PaidRollsThisStage}, total {st.TotalRolls}";
+            }
+        }
+
+        internal static CharacterMaster Master(string player) => GameRun.Player(int.Parse(player)).master;
+
+        internal static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        private static KeyCode ParseKey(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+
+        public void Dispose()
+        {
+            Chainloader.UnloadAll();
+            World.Reset();
+        }
+    }
+}
