@@ -916,11 +916,11 @@ namespace ItemRoulette.UI
                 PlaySound("Play_UI_shrine_gamble_win");
                 ServerSpinService.SendClaimAwardRequest();
 
-                // Показываем локальное уведомление о полученном предмете
+                // Показываем локальное уведомление о полученном предмете (на хосте его уже показал сервер)
                 try
                 {
                     PickupIndex pi = _wonItem.PickupIndex;
-                    if (pi != PickupIndex.none)
+                    if (pi != PickupIndex.none && !UnityEngine.Networking.NetworkServer.active)
                     {
                         CharacterMasterNotificationQueue.PushPickupNotification(masterObj, new UniquePickup { pickupIndex = pi, isRental = false });
                     }
