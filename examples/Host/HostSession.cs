@@ -84,6 +84,19 @@ namespace ItemRoulette.Host
                         break;
                     case "status": foreach (var s in Status()) _out.WriteLine(s); break;
                     case "money": Master(a[1]).money = uint.Parse(a[2]); World.Step(); break;
+                    case "coins": GameRun.Player(int.Parse(a[1])).networkUser.lunarCoins = uint.Parse(a[2]); World.Step(); break;
+                    case "give": Give(Master(a[1]), string.Join(" ", a.Skip(2))); World.Step(); break;
+                    case "spawn":
+                        var spawned = Interactables.Spawn(a[1], new Vector3(Interactables.Spawned.Count * 4f, 0f, 10f));
+                        if (spawned != null) _out.WriteLine($"#{Interactables.Spawned.IndexOf(spawned) + 1} {Interactables.Describe(spawned)}");
+                        World.Step();
+                        break;
+                    case "open":
+                        if (!Interactables.Open(Spawned(a[1]), Master(a.Length > 2 ? a[2] : "1"))) _out.WriteLine($"nothing to open: {a[1]}");
+                        World.Step();
+                        break;
+                    case "kill": GameRun.KillBody(Master(a[1]).GetBody()); World.Step(); break;
+                    case "levelup": GameRun.LevelUp(Master(a[1]).GetBody()); World.Step(); break;
                     case "artifact":
                         if (!Interactables.SetArtifact(a[1], a[2] == "on")) _out.WriteLine($"no artifact {a[1]}");
                         World.Step();
@@ -121,6 +134,24 @@ namespace ItemRoulette.Host
                                  $", equipment {st.FreeEquipmentRollsAvailable}, lunar {st.FreeLunarRollsAvailable}, void potential {st.FreeVoidPotentialRollsAvailable}, void {st.PendingVoidRollsAvailable}" +
                                  $", solitude {st.SolitudeRollsAvailable}, paid this stage {st.PaidRollsThisStage}, total {st.TotalRolls}";
             }
+        }
+
+        /// <summary>A spawned interactable by its number (#n as printed) or the last one of a kind.</summary>
+        private static GameObject Spawned(string which) =>
+            int.TryParse(which.TrimStart('#'), out int n) ? Interactables.Spawned.ElementAtOrDefault(n - 1)
+                : Interactables.Spawned.LastOrDefault(g => g != null && g.name.StartsWith(Interactables.Card(which).prefab.name));
+
+        /// <summary>Gives an item (or sets the equipment) named in English or by internal name.</summary>
+        private void Give(CharacterMaster master, string what)
+        {
+            var parts = what.Split(' ');
+            int count = 1;
+            if (parts.Length > 1 && int.TryParse(parts[^1], out count)) what = string.Join(" ", parts[..^1]);
+            else count = 1;
+            var pickup = PickupCatalog.GetPickupDef(Content.FindPickup(what));
+            if (pickup == null) { _out.WriteLine($"no item or equipment named {what}"); return; }
+            if (pickup.itemIndex != ItemIndex.None) master.inventory.GiveItemPermanent(pickup.itemIndex, count);
+            else master.inventory.SetEquipmentIndex(pickup.equipmentIndex, ref master.inventory.activeEquipmentLocation);
         }
 
         internal static CharacterMaster Master(string player) => GameRun.Player(int.Parse(player)).master;
