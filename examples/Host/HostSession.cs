@@ -107,7 +107,7 @@ namespace ItemRoulette.Host
                         break;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is NullReferenceException)
             {
                 _out.WriteLine($"bad command: {line} ({e.Message})");
             }
@@ -129,11 +129,13 @@ namespace ItemRoulette.Host
                 var st = RouletteManager.GetServerState(m);
                 yield return $"{pc.networkUser.userName}: money {m.money}, lunar coins {pc.networkUser.lunarCoins}, {(m.hasBody ? "alive" : "dead")}" +
                              $", equipment {(eq != null ? Language.GetString(eq.nameToken) : "none")}, items [{items}]";
-                if (st != null)
+                if (st != null && UnityEngine.Networking.NetworkServer.active)
                     yield return $"  roulette: free {st.FreeRollsAvailable}, legendary {st.FreeLegendaryRollsAvailable}, uncommon {st.FreeUncommonRollsAvailable}, boss {st.FreeBossRollsAvailable}" +
                                  $", equipment {st.FreeEquipmentRollsAvailable}, lunar {st.FreeLunarRollsAvailable}, void potential {st.FreeVoidPotentialRollsAvailable}, void {st.PendingVoidRollsAvailable}" +
                                  $", solitude {st.SolitudeRollsAvailable}, paid this stage {st.PaidRollsThisStage}, total {st.TotalRolls}";
+                yield return ChaosStatus(m);
             }
+            foreach (var s in ChaosStageStatus()) yield return s;
         }
 
         /// <summary>A spawned interactable by its number (#n as printed) or the last one of a kind.</summary>

@@ -27,6 +27,7 @@ namespace StandIn
             OnRecord = null;
             _runObjects.Clear();
             _stageNumber = 0;
+            _defeatedBossGroup = null;
         };
 
         internal static void Record(List<string> list, string kind, string text)
@@ -62,37 +63,44 @@ namespace StandIn
 
             var users = new List<NetworkUser>();
             for (int n = 1; n <= players; n++)
-            {
-                var userGo = new GameObject("NetworkUser(Clone)");
-                Object.DontDestroyOnLoad(userGo);
-                _runObjects.Add(userGo);
-                var user = userGo.AddComponent<NetworkUser>();
-                user.userName = "Player" + n;
-                user.isLocalPlayer = n == 1;
-                Network.Spawn(userGo);
-
-                var master = MasterCatalog.Instantiate("PlayerMaster", TeamIndex.Player);
-                _runObjects.Add(master.gameObject);
-                master.isLocalPlayer = n == 1;
-                var pcmc = master.gameObject.AddComponent<PlayerCharacterMasterController>();
-                pcmc.networkUser = user;
-                user.master = master;
-                users.Add(user);
-
-                if (n == 1)
-                {
-                    NetworkServer.localConnection.playerControllers.Add(new PlayerController(userGo));
-                    var local = new LocalUser { currentNetworkUser = user, userProfile = new UserProfile() };
-                    local.userProfile.owner = local;
-                    LocalUserManager.firstLocalUser = local;
-                    _runObjects.Add(HUD.Create(master).gameObject);
-                }
-            }
+                users.Add(CreatePlayer(n, n == 1 ? NetworkServer.localConnection : null, new NetworkInstanceId(0), new NetworkInstanceId(0)));
+            users.AddRange(Remote.AddWaitingPlayers());
             foreach (var user in users) user.RaiseDiscovered();
             Record(Events, "run", $"run started: {players} player(s), seed {seed}");
             Run.RaiseRunStart(run);
             NextStage();
             return run;
+        }
+
+        /// <summary>Creates player n's NetworkUser and master (with the HUD when it is this process's
+        /// local player). On the host the ids are given fresh; a joined client passes the host's.</summary>
+        internal static NetworkUser CreatePlayer(int n, NetworkConnection connection, NetworkInstanceId userId, NetworkInstanceId masterId)
+        {
+            bool local = connection != null && connection == ClientScene.readyConnection;
+            var userGo = new GameObject("NetworkUser(Clone)");
+            Object.DontDestroyOnLoad(userGo);
+            _runObjects.Add(userGo);
+            var user = userGo.AddComponent<NetworkUser>();
+            user.userName = "Player" + n;
+            user.isLocalPlayer = local;
+            Network.Spawn(userGo, userId);
+
+            var master = MasterCatalog.Instantiate("PlayerMaster", TeamIndex.Player);
+            _runObjects.Add(master.gameObject);
+            master.isLocalPlayer = local;
+            Network.Spawn(master.gameObject, masterId);
+            var pcmc = master.gameObject.AddComponent<PlayerCharacterMasterController>();
+            pcmc.networkUser = user;
+            user.master = master;
+            connection?.playerControllers.Add(new PlayerController(userGo));
+            if (local)
+            {
+                var localUser = new LocalUser { currentNetworkUser = user, userProfile = new UserProfile() };
+                localUser.userProfile.owner = localUser;
+                LocalUserManager.firstLocalUser = localUser;
+                _runObjects.Add(HUD.Create(master).gameObject);
+            }
+            return user;
         }
 
         /// <summary>Leaves the current stage (if any) and loads the next one with fresh player bodies.</summary>
@@ -149,13 +157,24 @@ namespace StandIn
             PlayerCharacterMasterController.instances.FirstOrDefault(p => p.networkUser != null && p.networkUser.userName == "Player" + n)
             ?? (n >= 1 && n <= PlayerCharacterMasterController.instances.Count ? PlayerCharacterMasterController.instances[n - 1] : null);
 
-        /// <summary>The teleporter event ends: charged (onTeleporterChargedGlobal, once) and its boss group drops its rewards.</summary>
+        /// <summary>The teleporter reaches full charge: onTeleporterChargedGlobal (once a stage).</summary>
         public static void ChargeTeleporter()
         {
             var tp = TeleporterInteraction.instance;
             if (tp == null || tp.isCharged) return;
             tp.Charge();
-            tp.GetComponent<BossGroup>()?.DropRewards();
+        }
+
+        private static BossGroup _defeatedBossGroup;
+
+        /// <summary>The teleporter's bosses are all defeated: its boss group drops its rewards (once a stage).</summary>
+        public static void DefeatBosses()
+        {
+            var tp = TeleporterInteraction.instance;
+            var group = tp != null ? tp.GetComponent<BossGroup>() : null;
+            if (group == null || group == _defeatedBossGroup) return;
+            _defeatedBossGroup = group;
+            group.DropRewards();
         }
 
         /// <summary>Kills the body as if the attacker's master (may be null) struck the last blow.</summary>

@@ -106,10 +106,14 @@ namespace StandIn
 
         /// <summary>Gives the object a NetworkIdentity with a fresh net id (kept if it has one), so
         /// its NetworkBehaviours report it and NetworkServer.FindLocalObject finds it.</summary>
-        public static NetworkInstanceId Spawn(GameObject go)
+        public static NetworkInstanceId Spawn(GameObject go) => Spawn(go, default);
+
+        /// <summary>As Spawn, with a given id when it is not 0 (a joined client takes the host's ids).</summary>
+        public static NetworkInstanceId Spawn(GameObject go, NetworkInstanceId id)
         {
             var identity = go.GetComponent<NetworkIdentity>() ?? go.AddComponent<NetworkIdentity>();
-            if (identity.netId.Value == 0) identity.netId = new NetworkInstanceId(_nextNetId++);
+            if (id.Value != 0) identity.netId = id;
+            else if (identity.netId.Value == 0) identity.netId = new NetworkInstanceId(_nextNetId++);
             NetworkServer.spawned[identity.netId.Value] = go;
             return identity.netId;
         }

@@ -38,6 +38,14 @@ namespace RoR2
         public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) { if (count > 0) Change(_permanent, itemIndex, -count); }
         public void RemoveItemRented(ItemIndex itemIndex, int count = 1) { if (count > 0) Change(_rented, itemIndex, -count); }
 
+        /// <summary>Sets the three counts at once (the stand-in's replication to joined clients).</summary>
+        internal void SetCounts(ItemIndex i, int permanent, int temp, int rented)
+        {
+            Change(_permanent, i, permanent - Get(_permanent, i));
+            Change(_temp, i, temp - Get(_temp, i));
+            Change(_rented, i, rented - Get(_rented, i));
+        }
+
         public int GetItemCountPermanent(ItemIndex itemIndex) => Get(_permanent, itemIndex);
         public int GetItemCountTemp(ItemIndex itemIndex) => Get(_temp, itemIndex);
         public int GetItemCountRented(ItemIndex itemIndex) => Get(_rented, itemIndex);
