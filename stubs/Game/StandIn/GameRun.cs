@@ -76,7 +76,7 @@ namespace StandIn
         /// local player). On the host the ids are given fresh; a joined client passes the host's.</summary>
         internal static NetworkUser CreatePlayer(int n, NetworkConnection connection, NetworkInstanceId userId, NetworkInstanceId masterId)
         {
-            bool local = connection != null && connection == ClientScene.readyConnection;
+            bool local = connection != null && (connection == ClientScene.readyConnection || connection == NetworkServer.localConnection);
             var userGo = new GameObject("NetworkUser(Clone)");
             Object.DontDestroyOnLoad(userGo);
             _runObjects.Add(userGo);

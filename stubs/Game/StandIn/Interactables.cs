@@ -39,7 +39,7 @@ namespace StandIn
 
         public const string QualityGuid = "com.SampleDev.ItemQualities";
         public static readonly List<Droplet> Droplets = new List<Droplet>();
-        /// <summary>Every interactable spawned in this world (host spawns and stage population).</summary>
+        /// <summary>Every interactable of the current stage (its population, preplaced ones, host spawns).</summary>
         public static readonly List<GameObject> Spawned = new List<GameObject>();
         private static readonly Dictionary<string, InteractableSpawnCard> _cards = new Dictionary<string, InteractableSpawnCard>();
         private static System.Random _rng = new System.Random(1);
@@ -82,6 +82,7 @@ namespace StandIn
                 ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3)),
             K("scavbackpack", "ScavBackpack", null, 0, 0, Backpack(10, c => { })),
             K("lunarscavbackpack", "ScavLunarBackpack", null, 0, 0, Backpack(5, c => Weights(c, 0f, 0f, 0f, 1f))),
+            K("voidlockbox", "LockboxVoid", null, 0, 0, Chest("LOCKBOXVOID", CostTypeIndex.None, 0, c => c.dropsVoid = true)),
             K("qualitychest1", "QualityChest1", "Chests", 15, 4, Chest("QUALITYCHEST1", CostTypeIndex.Money, 25, c => { })),
             K("qualitychest2", "QualityChest2", "Chests", 30, 2, Chest("QUALITYCHEST2", CostTypeIndex.Money, 50, c => Weights(c, 0f, 0.8f, 0.2f))),
             K("qualityequipmentbarrel", "QualityEquipmentBarrel", "Chests", 8, 2, Chest("QUALITYEQUIPMENTBARREL", CostTypeIndex.Money, 25, c => c.dropsEquipment = true)),
@@ -250,6 +251,14 @@ namespace StandIn
             return go;
         }
 
+        /// <summary>An interactable the stage's scene holds from the start (not the director's), so no spawn hook acts on it.</summary>
+        public static GameObject Place(string kind, Vector3 position)
+        {
+            var go = Instantiate(Card(kind), position);
+            Record($"placed {go.name} at {position}");
+            return go;
+        }
+
         /// <summary>The stage's deck: one card per kind of each category, the quality chests only with ItemQualities loaded.</summary>
         internal static DirectorCardCategorySelection Deck()
         {
@@ -271,6 +280,7 @@ namespace StandIn
         {
             EnsureDirector();
             _placed = 0;
+            Spawned.Clear();
             var director = DirectorCore.instance.GetComponent<SceneDirector>();
             director.interactableCredit = 100 + 20 * (Run.instance != null ? Run.instance.stageClearCount : 0);
             director.PopulateScene();
@@ -363,7 +373,7 @@ namespace StandIn
             DropletLanded(droplet);
         }
 
-        /// <summary>The droplet becomes a pickup that the nearest living player takes (the first option of a choice).</summary>
+        /// <summary>The droplet becomes a pickup that the nearest living player takes (the first option of a choice); equipment is left lying.</summary>
         public static void DropletLanded(Droplet droplet)
         {
             var go = new GameObject("GenericPickup");
@@ -376,8 +386,10 @@ namespace StandIn
                 go.AddComponent<PickupPickerController>().options = droplet.Info.pickerOptions;
                 pickup.pickupIndex = droplet.Info.pickerOptions[0].pickupIndex;
             }
-            var master = NearestLivingPlayer(droplet.Position);
-            if (master == null || PickupCatalog.GetPickupDef(pickup.pickupIndex) == null)
+            // Equipment stays on the ground until a player uses it; items are taken on touch.
+            var def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
+            var master = def != null && def.equipmentIndex == EquipmentIndex.None ? NearestLivingPlayer(droplet.Position) : null;
+            if (master == null)
             {
                 Record($"droplet {droplet}");
                 return;
