@@ -130,7 +130,7 @@ namespace ItemRoulette.Core
         private static readonly List<NotificationEntry> _archive = new List<NotificationEntry>();
         private static readonly List<ActiveToast> _activeToasts = new List<ActiveToast>();
         private static readonly object _lock = new object();
-        private static bool _clientHandlerRegistered = false;
+        private static NetworkClient _clientWithHandler;
 
         public static event Action<NotificationEntry> OnNotificationAdded;
         public static event Action OnArchiveChanged;
@@ -154,16 +154,14 @@ namespace ItemRoulette.Core
         /// </summary>
         public static void EnsureClientHandlerRegistered()
         {
-            if (_clientHandlerRegistered) return;
-
             try
             {
                 var client = NetworkManager.singleton != null ? NetworkManager.singleton.client : null;
-                if (client != null)
+                if (client != null && client != _clientWithHandler)
                 {
                     // Вызываем без проверки (переназначение обработчика, который уже есть или не обязан быть)
                     client.RegisterHandler(NotificationMsgType, OnClientReceiveNotification);
-                    _clientHandlerRegistered = true;
+                    _clientWithHandler = client;
                 }
             }
             catch (Exception ex)
