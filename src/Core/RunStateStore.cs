@@ -60,8 +60,7 @@ namespace ItemRoulette.Core
         /// </summary>
         private readonly List<(CharacterMaster master, ItemIndex itemIndex, int count)> _spectralItems = new List<(CharacterMaster master, ItemIndex itemIndex, int count)>();
         /// <summary>
-        /// Key 0 holds the most recently written count and serves as a fallback for masters with no
-        /// entry of their own.
+        /// Curse stacks per master net id; a master with no entry of its own has none.
         /// </summary>
         private readonly Dictionary<uint, int> _playerVoidCurseStacks = new Dictionary<uint, int>();
         public readonly HashSet<ArtifactIndex> StageTemporaryArtifacts = new HashSet<ArtifactIndex>();
@@ -206,14 +205,8 @@ namespace ItemRoulette.Core
         {
             if (master == null) return 0;
             uint mKey = master.netId.Value;
-            // Example: with entries {7: 2, 0: 3}, master 7 gets 2, while master 9 or a master with
-            // net id 0 gets the fallback 3.
             if (mKey != 0 && _playerVoidCurseStacks.TryGetValue(mKey, out int stacks))
                 return stacks;
-            
-            // Client fallback using special 'platform key'
-            if (_playerVoidCurseStacks.TryGetValue(0, out int clientStacks))
-                return clientStacks;
 
             return 0;
         }
@@ -221,29 +214,14 @@ namespace ItemRoulette.Core
         public void AddVoidCurseStack(CharacterMaster master)
         {
             if (master == null) return;
-            // The current count is read through the fallback, so a master with no entry of its own
-            // continues from the key-0 count. Each add also overwrites key 0 with the new total.
             int current = GetVoidCurseStacks(master);
             uint mKey = master.netId.Value;
             _playerVoidCurseStacks[mKey] = current + 1;
-            
-            // Force update fallback for current platform identity
-            if (mKey != 0)
-            {
-                _playerVoidCurseStacks[0] = current + 1;
-            }
         }
 
         public void SetVoidCurseStacksClient(uint masterNetIdValue, int stacks)
         {
-            // The count is also mirrored into key 0, so later lookups for masters without their
-            // own entry see it.
             _playerVoidCurseStacks[masterNetIdValue] = stacks;
-            // Fallback for the populated data in singleplayer/host
-            if (masterNetIdValue != 0)
-            {
-                _playerVoidCurseStacks[0] = stacks;
-            }
         }
 
         public void ClearVoidCurseStacks()

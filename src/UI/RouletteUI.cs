@@ -134,12 +134,16 @@ namespace ItemRoulette.UI
 
         public void HandleSceneExitTransition()
         {
-            // 1. Экран решения: снаряжение возвращается бесплатной круткой снаряжения, предмет — отложенной круткой Бездны.
+            // 1. Экран решения: снаряжение возвращается бесплатной круткой снаряжения, лунный предмет — лунной круткой, предмет — отложенной круткой Бездны.
             if (_state == BannerState.VoidDecision && _wonItem != null)
             {
                 if (_wonItem.PickupDef != null && _wonItem.PickupDef.equipmentIndex != EquipmentIndex.None)
                 {
                     RouletteManager.Instance.AddFreeEquipmentRolls(1);
+                }
+                else if (_wonItem.IsLunarItem)
+                {
+                    RouletteManager.Instance.AddFreeLunarRolls(1);
                 }
                 else
                 {
@@ -401,6 +405,7 @@ namespace ItemRoulette.UI
         {
             try
             {
+                UiCommon.UpdateSinglePlayerPause();
                 if (Run.instance == null)
                 {
                     if (_state != BannerState.Hidden)
