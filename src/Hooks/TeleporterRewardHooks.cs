@@ -44,7 +44,7 @@ namespace ItemRoulette.Hooks
                 if (DropStateManager.TeleporterChargedThisStage) return;
                 DropStateManager.TeleporterChargedThisStage = true;
 
-                if (NetworkServer.active && ModConfig.EnableSaleStarRework.Value)
+                if (NetworkServer.active && ModConfig.EnableSaleStarRework.Value && ModConfig.SaleStarBossTriggerTimingSetting.Value == Configuration.SaleStarBossTriggerTiming.OnTeleporterCharged)
                 {
                     if (!DropStateManager.BossSaleStarAwardedThisStage)
                     {
@@ -200,7 +200,7 @@ namespace ItemRoulette.Hooks
 
                 float baseMult = ModConfig.LongstandingSolitudeRarityMultiplierBase.Value;
                 float stackMult = (raw - 1) * ModConfig.LongstandingSolitudeRarityMultiplierPerStack.Value;
-                float totalMult = baseMult + stackMult;
+                string totalMult = (baseMult + stackMult).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 
                 string playerName = Core.PlayerUtil.GetMasterDisplayName(body.master);
 

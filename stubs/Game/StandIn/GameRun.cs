@@ -116,17 +116,20 @@ namespace StandIn
                 run.stageClearCount++;
             }
             string scene = StageScenes[_stageNumber++ % StageScenes.Length];
-            Scenes.Load(scene);
             run.BeginStage();
-
-            var stage = new GameObject("Stage").AddComponent<Stage>();
-            stage.entryDifficultyCoefficient = run.difficultyCoefficient;
+            Stage stage = null;
+            // The stage's own objects exist (as a scene's objects do) when sceneLoaded is raised.
+            Scenes.Load(scene, () =>
+            {
+                stage = new GameObject("Stage").AddComponent<Stage>();
+                stage.entryDifficultyCoefficient = run.difficultyCoefficient;
+                var tp = new GameObject("Teleporter1(Clone)").AddComponent<TeleporterInteraction>();
+                tp.transform.position = new Vector3(0f, 0f, 60f);
+                tp.gameObject.AddComponent<BossGroup>().dropPosition = tp.transform;
+                var director = new GameObject("Director").AddComponent<CombatDirector>();
+                director.rng = new Xoroshiro128Plus(run.stageRng.nextUlong);
+            });
             stage.sceneDef = SceneCatalog.GetSceneDefForCurrentScene();
-            var tp = new GameObject("Teleporter1(Clone)").AddComponent<TeleporterInteraction>();
-            tp.transform.position = new Vector3(0f, 0f, 60f);
-            tp.gameObject.AddComponent<BossGroup>().dropPosition = tp.transform;
-            var director = new GameObject("Director").AddComponent<CombatDirector>();
-            director.rng = new Xoroshiro128Plus(run.stageRng.nextUlong);
 
             int i = 0;
             foreach (var master in Object.FindObjectsOfType<CharacterMaster>())

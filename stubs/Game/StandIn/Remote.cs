@@ -282,8 +282,8 @@ namespace StandIn
             {
                 if (Stage.instance != null) new GameObject("SceneExitController").AddComponent<SceneExitController>().BeginExit();
                 run.stageClearCount = snap.stageClearCount;
-                Scenes.Load(snap.scene);
                 run.BeginStage();
+                Scenes.Load(snap.scene, () => new GameObject("Stage").AddComponent<Stage>());
                 _appliedScene = snap.scene;
                 _appliedClear = snap.stageClearCount;
             }
@@ -303,9 +303,8 @@ namespace StandIn
             }
             if (newStage)
             {
-                var stage = new GameObject("Stage").AddComponent<Stage>();
-                stage.sceneDef = SceneCatalog.GetSceneDefForCurrentScene();
-                Stage.RaiseStart(stage);
+                Stage.instance.sceneDef = SceneCatalog.GetSceneDefForCurrentScene();
+                Stage.RaiseStart(Stage.instance);
             }
         }
     }
