@@ -19,6 +19,7 @@ namespace RoR2
         public CharacterMaster master => GetComponent<CharacterMaster>();
         private bool _suppressed;
         private bool _primary, _secondary, _special;
+        private Vector3 _move;
 
         private void OnEnable() => _instances.Add(this);
         private void OnDisable() => _instances.Remove(this);
@@ -30,9 +31,10 @@ namespace RoR2
             On.RoR2.PlayerCharacterMasterController.Chain_PollButtonInput(static self => self.PushButtons())(this);
         }
 
-        /// <summary>Reads the mouse buttons and R into the button buffers (all up while suppressed).</summary>
+        /// <summary>Reads the mouse buttons and R into the button buffers (all up while suppressed), WASD into the move.</summary>
         private void ReadInput()
         {
+            _move = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
             bool p = Input.GetMouseButton(0), s = Input.GetMouseButton(1), r = Input.GetKey(KeyCode.R);
             if (_suppressed && !p && !s && !r) _suppressed = false;
             _primary = p && !_suppressed;
@@ -44,6 +46,7 @@ namespace RoR2
         {
             var bank = master?.GetBody()?.inputBank;
             if (bank == null) return;
+            bank.moveVector = _move;
             bank.skill1.PushState(_primary);
             bank.skill2.PushState(_secondary);
             bank.skill3.PushState(false);
