@@ -66,17 +66,17 @@ namespace ItemRoulette.Core
 
         public int GetTotalMoneyBet()
         {
-            int maxBet = 0;
-            for (int i = 0; i <= 36; i++) if (NumberBets[i] > maxBet) maxBet = NumberBets[i];
-            for (int i = 0; i < 3; i++) if (ColumnBets[i] > maxBet) maxBet = ColumnBets[i];
-            for (int i = 0; i < 3; i++) if (DozenBets[i] > maxBet) maxBet = DozenBets[i];
-            if (BetLow1_18 > maxBet) maxBet = BetLow1_18;
-            if (BetHigh19_36 > maxBet) maxBet = BetHigh19_36;
-            if (BetEven > maxBet) maxBet = BetEven;
-            if (BetOdd > maxBet) maxBet = BetOdd;
-            if (BetRed > maxBet) maxBet = BetRed;
-            if (BetBlack > maxBet) maxBet = BetBlack;
-            return maxBet;
+            int total = 0;
+            for (int i = 0; i <= 36; i++) total += NumberBets[i];
+            for (int i = 0; i < 3; i++) total += ColumnBets[i];
+            for (int i = 0; i < 3; i++) total += DozenBets[i];
+            total += BetLow1_18;
+            total += BetHigh19_36;
+            total += BetEven;
+            total += BetOdd;
+            total += BetRed;
+            total += BetBlack;
+            return total;
         }
 
         public bool HasAnyOutsideBet()

@@ -160,7 +160,7 @@ namespace ItemRoulette.Core
                 master.money = result.updatedPlayerMoney;
             }
 
-            if (result.success)
+            if (result.success && !NetworkServer.active)
             {
                 RoulettePocket resultPocket = new RoulettePocket(
                     result.winningNumber,
@@ -236,7 +236,7 @@ namespace ItemRoulette.Core
             long extraMoneyToDeduct = 0;
             if (req.extraBetAmounts != null && req.extraBetAmounts.Length != 0)
             {
-                if (req.betType != (int)CasinoBetType.DozenLines || req.extraBetTypes == null || req.extraBetTypes.Length != req.extraBetAmounts.Length)
+                if (req.betType != (int)CasinoBetType.StraightNumber || req.extraBetTypes == null || req.extraBetTypes.Length != req.extraBetAmounts.Length)
                 {
                     res.success = false;
                     res.rejectReason = 4;
@@ -247,7 +247,7 @@ namespace ItemRoulette.Core
                 for (int i = 0; i < req.extraBetAmounts.Length; i++)
                 {
                     int extraAmount = Math.Max(0, req.extraBetAmounts[i]);
-                    if (req.extraBetTypes[i] != (int)CasinoBetType.DozenLines)
+                    if (req.extraBetTypes[i] != (int)CasinoBetType.StraightNumber)
                     {
                         res.success = false;
                         res.rejectReason = 4;

@@ -18,8 +18,7 @@ namespace ItemRoulette.Core
         Column2,
         Column3,
         StraightNumber,
-        Life,
-        DozenLines
+        Life
     }
 
     public enum RouletteColor

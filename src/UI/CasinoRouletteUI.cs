@@ -860,6 +860,7 @@ namespace ItemRoulette.UI
                 {
                     DrawTopReelBanner(hud);
                 }
+                else DrawToastNotification(RouletteUI.GetInventoryFieldRect(hud));
 
                 if (_isWindowOpen)
                 {
@@ -1550,7 +1551,7 @@ namespace ItemRoulette.UI
                 Color normalBase = !isValid ? new Color(0.12f, 0.14f, 0.18f, 0.75f) : (hasLife ? new Color(0.62f, 0.14f, 0.18f, 0.95f) : new Color(0.12f, 0.48f, 0.24f, 0.95f));
                 Color normalBorder = !isValid ? new Color(0.25f, 0.28f, 0.35f, 0.55f) : (hasLife ? new Color(1f, 0.4f, 0.45f, 1f) : new Color(0.35f, 0.92f, 0.5f, 1f));
                 Color normalText = isValid ? Color.white : new Color(0.45f, 0.48f, 0.55f, 0.75f);
-                if (DrawUnifiedButton(spinRect, "[ SPIN ]", normalBase, normalBorder, normalText, 13, FontStyle.Bold, isValid))
+                if (DrawUnifiedButton(spinRect, "[ SPIN ]", normalBase, normalBorder, normalText, 13, FontStyle.Bold))
                 {
                     RequestSpin();
                 }

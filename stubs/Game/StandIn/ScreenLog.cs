@@ -34,10 +34,11 @@ namespace StandIn
         public static Entry Find(string text) =>
             _entries.FirstOrDefault(e => e.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
 
-        /// <summary>Clicks (on the next frame) the centre of the first button whose text holds text, else of any such entry.</summary>
+        /// <summary>Clicks (on the next frame) the centre of the top-most (last drawn) entry that reads exactly text,
+        /// else of the first button whose text holds text, else of any such entry.</summary>
         public static bool Click(string text)
         {
-            var hit = _entries.FirstOrDefault(e => e.Kind == "button" && e.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0) ?? Find(text);
+            var hit = _entries.LastOrDefault(e => string.Equals(e.Text.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)) ?? _entries.FirstOrDefault(e => e.Kind == "button" && e.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0) ?? Find(text);
             if (hit == null) return false;
             Input.Click(hit.Rect.center);
             return true;
