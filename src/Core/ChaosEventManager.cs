@@ -1261,7 +1261,7 @@ namespace ItemRoulette.Core
             {
                 var itemDef = ItemCatalog.GetItemDef(itemIndex);
                 if (itemDef != null && !itemDef.hidden && itemDef.canRemove && itemDef.tier == targetTier &&
-                    master.inventory.GetItemCountEffective(itemIndex) > 0)
+                    master.inventory.GetItemCountPermanent(itemIndex) > 0)
                 {
                     matchingItems.Add(itemIndex);
                 }
