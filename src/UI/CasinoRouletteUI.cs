@@ -338,7 +338,7 @@ namespace ItemRoulette.UI
                 return;
             }
 
-            if (Input.GetKeyDown(ModConfig.CasinoToggleHotkeyKey))
+            if (Input.GetKeyDown(ModConfig.CasinoToggleHotkeyKey) && (_isWindowOpen || ModConfig.IsCasinoRouletteActive))
             {
                 if (_isWindowOpen)
                 {

@@ -41,6 +41,17 @@ namespace ItemRoulette.Tests
         private static int Syringes() => TestSupport.Player().inventory.GetItemCountEffective(RoR2Content.Items.Syringe.itemIndex);
 
         [Fact]
+        public void CasinoKeyOpensTheTableOnlyWhileTheCasinoIsEnabled()
+        {
+            using var host = OpenTable();
+            Assert.True(UI.CasinoRouletteUI.IsOpen);
+            host.Execute("key N");
+            ModConfig.EnableCasinoRoulette.Value = false;
+            host.Execute("key N");
+            Assert.False(UI.CasinoRouletteUI.IsOpen);
+        }
+
+        [Fact]
         public void SingleBetWinPaysByItsMultiplierAndLossKeepsTheStake()
         {
             using var host = OpenTable();
