@@ -30,6 +30,8 @@ namespace ItemRoulette.Host
         {
             ["R2API"] = typeof(R2API.ContentManagementPlugin),
             ["RiskOfOptions"] = typeof(RiskOfOptions.RiskOfOptionsPlugin),
+            ["ItemQualities"] = typeof(ItemQualities.ItemQualitiesPlugin),
+            ["ZetAspects"] = typeof(TPDespair.ZetAspects.ZetAspectsPlugin),
         };
 
         internal readonly TextWriter _out;
@@ -130,12 +132,14 @@ namespace ItemRoulette.Host
                 yield return $"{pc.networkUser.userName}: money {m.money}, lunar coins {pc.networkUser.lunarCoins}, {(m.hasBody ? "alive" : "dead")}" +
                              $", equipment {(eq != null ? Language.GetString(eq.nameToken) : "none")}, items [{items}]";
                 if (st != null && UnityEngine.Networking.NetworkServer.active)
-                    yield return $"  roulette: free {st.FreeRollsAvailable}, legendary {st.FreeLegendaryRollsAvailable}, uncommon {st.FreeUncommonRollsAvailable}, boss {st.FreeBossRollsAvailable}" +
+                    yield return $"  roulette: free {st.FreeRollsAvailable}, quality {st.FreeQualityRollsAvailable}, legendary {st.FreeLegendaryRollsAvailable}, uncommon {st.FreeUncommonRollsAvailable}, boss {st.FreeBossRollsAvailable}" +
                                  $", equipment {st.FreeEquipmentRollsAvailable}, lunar {st.FreeLunarRollsAvailable}, void potential {st.FreeVoidPotentialRollsAvailable}, void {st.PendingVoidRollsAvailable}" +
                                  $", solitude {st.SolitudeRollsAvailable}, paid this stage {st.PaidRollsThisStage}, total {st.TotalRolls}";
                 yield return ChaosStatus(m);
+                foreach (var s in DecisionStatus(m)) yield return s;
             }
             foreach (var s in ChaosStageStatus()) yield return s;
+            foreach (var s in MenusStatus()) yield return s;
         }
 
         /// <summary>A spawned interactable by its number (#n as printed) or the last one of a kind.</summary>

@@ -13,7 +13,7 @@ namespace ItemRoulette.Compat
 {
     public static class QualityCompat
     {
-        public const string ModGuid = "com.SampleDev.ItemQualities";
+        public const string ModGuid = "com.Gorakh.ItemQualities";
         private static bool _initialized = false;
         private static bool _isLoaded = false;
 
@@ -35,6 +35,7 @@ namespace ItemRoulette.Compat
         private static MethodInfo? _groupGetItemIndexMethod;
 
         private static PropertyInfo? _globalQualityChanceProp;
+        private static object? _globalQualityChanceEntry;
 
         private static Type? _objectPurchaseContextType;
         private static PropertyInfo? _opcResultsProp;
@@ -108,6 +109,7 @@ namespace ItemRoulette.Compat
                                 var configEntry = prop.GetValue(null);
                                 if (configEntry != null)
                                 {
+                                    _globalQualityChanceEntry = configEntry;
                                     _globalQualityChanceProp = configEntry.GetType().GetProperty("Value");
                                 }
                             }
@@ -306,7 +308,7 @@ namespace ItemRoulette.Compat
 
             try
             {
-                var val = _globalQualityChanceProp.GetValue(null);
+                var val = _globalQualityChanceProp.GetValue(_globalQualityChanceEntry);
                 if (val is float f)
                     return f;
             }

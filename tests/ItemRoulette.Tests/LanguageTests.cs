@@ -16,5 +16,22 @@ namespace ItemRoulette.Tests
             Assert.Equal("Spin Duration", Language.english.GetLocalizedStringByToken("ITEMROULETTE_CONFIG_SPINDURATION_NAME"));
             Assert.StartsWith("Gold balance doubled", Localization.Get("ITEMROULETTE_CHAOS_DOUBLE_GOLD_RESULT"));
         }
+
+        [Fact]
+        public void LanguageSettingOverridesTheGameLanguage()
+        {
+            using var host = TestSupport.StartRun();
+            host.Execute("language ru");
+            Assert.NotNull(StandIn.ScreenLog.Find("Крутить рулетку"));
+            host.Execute("option Language English");
+            Assert.NotNull(StandIn.ScreenLog.Find("Spin Roulette"));
+            Assert.Equal("Spin Duration", Language.GetString("ITEMROULETTE_CONFIG_SPINDURATION_NAME"));
+
+            host.Execute("language en");
+            host.Execute("option Language Russian");
+            Assert.NotNull(StandIn.ScreenLog.Find("Крутить рулетку"));
+            host.Execute("option Language Auto");
+            Assert.NotNull(StandIn.ScreenLog.Find("Spin Roulette"));
+        }
     }
 }

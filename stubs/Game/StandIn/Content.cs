@@ -1,6 +1,7 @@
 // Stand-in driver: the game's content set. Builds the catalogs (items, equipment, elites, buffs,
 // artifacts, pickups) once from a small fixed list: a few items of each tier plus every item,
 // equipment, artifact and buff that the plug-in names, and gives the lists a run draws from.
+// Stand-in plug-ins append their own items and equipment; those go with the world.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -13,7 +14,7 @@ namespace StandIn
     public static class Content
     {
         private static bool _built, _ready;
-        private static int _baseArtifacts;
+        private static int _baseArtifacts, _baseItems, _baseEquipment, _basePickups;
         private static Sprite _icon;
         private static readonly List<BuffDef> _buffs = new List<BuffDef>();
         private static readonly Dictionary<string, string> _english = new Dictionary<string, string>();
@@ -54,6 +55,12 @@ namespace StandIn
             {
                 if (_built && ArtifactCatalog.defs.Count > _baseArtifacts)
                     ArtifactCatalog.defs.RemoveRange(_baseArtifacts, ArtifactCatalog.defs.Count - _baseArtifacts);
+                if (_built)
+                {
+                    ItemCatalog.defs = ItemCatalog.defs.Take(_baseItems).ToArray();
+                    EquipmentCatalog.defs = EquipmentCatalog.defs.Take(_baseEquipment).ToArray();
+                    PickupCatalog.defs = PickupCatalog.defs.Take(_basePickups).ToArray();
+                }
                 _drones.Clear();
             };
         }
@@ -139,6 +146,7 @@ namespace StandIn
                     nameToken = eq.nameToken, baseColor = eq.isLunar ? TierColor(ItemTier.Lunar) : new Color(1f, 0.6f, 0.1f), iconSprite = _icon,
                 });
             PickupCatalog.defs = pickups.ToArray();
+            (_baseItems, _baseEquipment, _basePickups) = (items.Count, equipment.Count, pickups.Count);
 
             foreach (var name in Split(Artifacts))
             {
@@ -182,6 +190,55 @@ namespace StandIn
                 case ItemTier.VoidTier1: case ItemTier.VoidTier2: case ItemTier.VoidTier3: case ItemTier.VoidBoss: return new Color(0.8f, 0.3f, 0.9f);
                 default: return new Color(0.5f, 0.5f, 0.5f);
             }
+        }
+
+        // ---- Content a stand-in plug-in adds (as its content pack would); it goes with the world ----
+
+        /// <summary>Appends an item with its pickup to the catalogs, its name token giving the English name.</summary>
+        public static ItemDef AddItem(string name, ItemTier tier, string englishName)
+        {
+            Init();
+            var def = ScriptableObject.CreateInstance<ItemDef>();
+            def.name = name;
+            def.itemIndex = (ItemIndex)ItemCatalog.defs.Length;
+            def.tier = tier;
+            def.nameToken = Named("ITEM_", name, englishName);
+            def.pickupIconSprite = _icon;
+            ItemCatalog.defs = ItemCatalog.defs.Append(def).ToArray();
+            AddPickup(new PickupDef { internalName = "ItemIndex." + name, itemIndex = def.itemIndex, itemTier = tier, nameToken = def.nameToken, baseColor = TierColor(tier) });
+            return def;
+        }
+
+        /// <summary>Appends an equipment with its pickup to the catalogs.</summary>
+        public static EquipmentDef AddEquipment(string name, string englishName, bool lunar, bool canDrop)
+        {
+            Init();
+            var def = ScriptableObject.CreateInstance<EquipmentDef>();
+            def.name = name;
+            def.equipmentIndex = (EquipmentIndex)EquipmentCatalog.defs.Length;
+            def.isLunar = lunar;
+            def.canDrop = canDrop;
+            def.nameToken = Named("EQUIPMENT_", name, englishName);
+            def.pickupIconSprite = _icon;
+            EquipmentCatalog.defs = EquipmentCatalog.defs.Append(def).ToArray();
+            AddPickup(new PickupDef { internalName = "EquipmentIndex." + name, equipmentIndex = def.equipmentIndex, nameToken = def.nameToken,
+                baseColor = lunar ? TierColor(ItemTier.Lunar) : new Color(1f, 0.6f, 0.1f) });
+            return def;
+        }
+
+        private static string Named(string prefix, string name, string englishName)
+        {
+            string token = prefix + name.ToUpperInvariant() + "_NAME";
+            _english[token] = englishName;
+            Language.english.SetStringByToken(token, englishName);
+            return token;
+        }
+
+        private static void AddPickup(PickupDef def)
+        {
+            def.pickupIndex = new PickupIndex(PickupCatalog.defs.Length);
+            def.iconSprite = _icon;
+            PickupCatalog.defs = PickupCatalog.defs.Append(def).ToArray();
         }
 
         // ---- Lists and look-ups for the run, the host and the other parts of the stand-in ----

@@ -37,7 +37,7 @@ namespace StandIn
             public Action<GameObject> Build;
         }
 
-        public const string QualityGuid = "com.SampleDev.ItemQualities";
+        public const string QualityGuid = "com.Gorakh.ItemQualities";
         public static readonly List<Droplet> Droplets = new List<Droplet>();
         /// <summary>Every interactable of the current stage (its population, preplaced ones, host spawns).</summary>
         public static readonly List<GameObject> Spawned = new List<GameObject>();
