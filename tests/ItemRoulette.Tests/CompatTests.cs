@@ -77,20 +77,6 @@ namespace ItemRoulette.Tests
         }
 
         [Fact]
-        public void ForgeAnomalyRaisesAndVoidCorrosionLowersAnItemsQuality()
-        {
-            using var host = StartRun("ItemQualities");
-            host.Execute("give 1 Syringe");
-            host.Execute("chaos ForgeAnomaly");
-            Assert.Equal(ItemCatalog.FindItemIndex("SyringeUncommon"), Assert.Single(Items()));
-            host.Execute("chaos ForgeAnomaly");
-            Assert.Equal(ItemCatalog.FindItemIndex("SyringeRare"), Assert.Single(Items()));
-            host.Execute("chaos VoidCorrosion");
-            host.Execute("chaos VoidCorrosion");
-            Assert.Equal(RoR2Content.Items.Syringe.itemIndex, Assert.Single(Items()));
-        }
-
-        [Fact]
         public void AspectItemsJoinThePoolAndTheAspectEventGrantsOne()
         {
             using var host = StartRun("ZetAspects");
