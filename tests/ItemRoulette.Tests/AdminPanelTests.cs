@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using ItemRoulette.Configuration;
 using ItemRoulette.Core;
@@ -124,56 +122,18 @@ namespace ItemRoulette.Tests
         [Fact]
         public void ClientPanelActsThroughTheHostWithTheHostsSetting()
         {
-            string root = Path.Combine(Path.GetTempPath(), "ItemRouletteAdminTest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "config"));
-            File.WriteAllText(Path.Combine(root, "config", ItemRoulettePlugin.PluginGUID + ".cfg"), "[05a. Chaos System - Settings & Odds]\nEnableAdminPanel = true\n");
-            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --host 0 --config \"{root}\"")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
-            };
-            using var hostProcess = Process.Start(start);
-            try
-            {
-                string line;
-                while ((line = hostProcess.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on ")) { }
-                Assert.NotNull(line);
-                hostProcess.StandardInput.WriteLine("run");
-                hostProcess.StandardInput.Flush();
+            // This process joins as Player2; its own config leaves the panel off, the host's turns it on.
+            using var remote = new RemoteHost("[05a. Chaos System - Settings & Odds]\nEnableAdminPanel = true\n");
+            TestSupport.StepUntil(() => ModConfig.IsAdminPanelActive);
+            Assert.False(ModConfig.EnableAdminPanel.Value);
+            var me = remote.Me;
 
-                // This process joins as Player2; its own config leaves the panel off.
-                using var client = TestSupport.Start();
-                Remote.Join("127.0.0.1", int.Parse(line.Split(':').Last()));
-                StepUntil(() => LocalUserManager.GetFirstLocalUser()?.cachedMaster != null && ModConfig.IsAdminPanelActive);
-                Assert.False(ModConfig.EnableAdminPanel.Value);
-                var me = LocalUserManager.GetFirstLocalUser().cachedMaster;
-
-                StandIn.Input.Press(UnityEngine.KeyCode.F7);
-                StepUntil(() => ScreenLog.Find("+1,000 Gold") != null);
-                ScreenLog.Click("+1,000 Gold");
-                StepUntil(() => me.money == 1000u);
-                ScreenLog.Click("+5 Free");
-                StepUntil(() => RouletteManager.Instance.FreeRollsAvailable == 5);
-            }
-            finally
-            {
-                if (!hostProcess.HasExited)
-                {
-                    hostProcess.StandardInput.WriteLine("quit");
-                    hostProcess.StandardInput.Flush();
-                    if (!hostProcess.WaitForExit(10000)) hostProcess.Kill();
-                }
-            }
-        }
-
-        /// <summary>Runs frames (paced to real time while joined) until the condition holds.</summary>
-        private static void StepUntil(Func<bool> condition, float seconds = 15f)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out waiting for the host");
-                World.Step();
-            }
+            StandIn.Input.Press(UnityEngine.KeyCode.F7);
+            TestSupport.StepUntil(() => ScreenLog.Find("+1,000 Gold") != null);
+            ScreenLog.Click("+1,000 Gold");
+            TestSupport.StepUntil(() => me.money == 1000u);
+            ScreenLog.Click("+5 Free");
+            TestSupport.StepUntil(() => RouletteManager.Instance.FreeRollsAvailable == 5);
         }
     }
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using ItemRoulette.Configuration;
 using ItemRoulette.Core;
@@ -162,45 +160,16 @@ namespace ItemRoulette.Tests
             // A session before this one leaves its client behind, as leaving a lobby does.
             using (var earlier = TestSupport.StartRun()) { }
 
-            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --host 0")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
-            };
-            using var hostProcess = Process.Start(start);
-            try
-            {
-                string line;
-                while ((line = hostProcess.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on ")) { }
-                Assert.NotNull(line);
-                hostProcess.StandardInput.WriteLine("run");
-                hostProcess.StandardInput.Flush();
+            using var remote = new RemoteHost();
+            remote.Send("spawn equipmentbarrel", "money 1 100", "open equipmentbarrel 1");
+            TestSupport.StepUntil(() => NotificationManager.GetArchiveSnapshot().Count > 0);
 
-                using var client = TestSupport.Start();
-                Remote.Join("127.0.0.1", int.Parse(line.Split(':').Last()));
-                var until = DateTime.UtcNow.AddSeconds(15);
-                while (RoR2.LocalUserManager.GetFirstLocalUser()?.cachedMaster == null && DateTime.UtcNow < until) World.Step();
-                hostProcess.StandardInput.WriteLine("spawn equipmentbarrel");
-                hostProcess.StandardInput.WriteLine("money 1 100");
-                hostProcess.StandardInput.WriteLine("open equipmentbarrel 1");
-                hostProcess.StandardInput.Flush();
-                while (NotificationManager.GetArchiveSnapshot().Count == 0 && DateTime.UtcNow < until) World.Step();
-
-                var entry = Assert.Single(NotificationManager.GetArchiveSnapshot());
-                Assert.Equal("<color=#FF9520>Player1 opened Equipment Chest!! Awarded 1 free equipment spins.</color>", entry.Message);
-                Assert.Equal(NotificationCategory.Reward, entry.Category);
-                Assert.Equal("Player1", entry.Initiator);
-                client.Execute("screen");
-                Assert.NotNull(ScreenLog.Find("📦 Reward  •  [00:0"));
-            }
-            finally
-            {
-                if (!hostProcess.HasExited)
-                {
-                    hostProcess.StandardInput.WriteLine("quit");
-                    hostProcess.StandardInput.Flush();
-                    if (!hostProcess.WaitForExit(10000)) hostProcess.Kill();
-                }
-            }
+            var entry = Assert.Single(NotificationManager.GetArchiveSnapshot());
+            Assert.Equal("<color=#FF9520>Player1 opened Equipment Chest!! Awarded 1 free equipment spins.</color>", entry.Message);
+            Assert.Equal(NotificationCategory.Reward, entry.Category);
+            Assert.Equal("Player1", entry.Initiator);
+            remote.Client.Execute("screen");
+            Assert.NotNull(ScreenLog.Find("📦 Reward  •  [00:0"));
         }
     }
 }
