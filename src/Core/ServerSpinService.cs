@@ -908,18 +908,6 @@ namespace ItemRoulette.Core
                 var entry = state.PendingVoidEntry;
                 bool isEquipment = entry != null && entry.PickupDef != null && entry.PickupDef.equipmentIndex != EquipmentIndex.None;
 
-                if (entry != null)
-                {
-                    string playerName = PlayerUtil.GetMasterDisplayName(master);
-                    string safeName = !string.IsNullOrEmpty(entry.LocalizedName) ? entry.LocalizedName : "Предмет";
-                    NotificationManager.BroadcastNotification(
-                        Localization.FormatToken("ITEMROULETTE_ROULETTE_VOID_DECLINED", playerName, safeName),
-                        UnityEngine.Color.gray,
-                        NotificationCategory.Roulette,
-                        playerName
-                    );
-                }
-
                 if (isEquipment && entry != null)
                 {
                     RouletteManager.ExecuteDropEquipmentToGroundServer(master, entry.PickupIndex);
@@ -942,6 +930,18 @@ namespace ItemRoulette.Core
                         bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == 4;
                         ItemRoulette.Hooks.CursePenaltyHooks.ApplyCursePenaltyServer(master, state.PendingVoidEntry?.LocalizedName ?? "", isLunarVoid);
                     }
+                }
+
+                if (entry != null)
+                {
+                    string playerName = PlayerUtil.GetMasterDisplayName(master);
+                    string safeName = !string.IsNullOrEmpty(entry.LocalizedName) ? entry.LocalizedName : "Предмет";
+                    NotificationManager.BroadcastNotification(
+                        Localization.FormatToken("ITEMROULETTE_ROULETTE_VOID_DECLINED", playerName, safeName),
+                        UnityEngine.Color.gray,
+                        NotificationCategory.Roulette,
+                        playerName
+                    );
                 }
 
                 state.InVoidDecision = false;

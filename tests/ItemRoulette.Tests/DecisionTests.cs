@@ -155,11 +155,13 @@ namespace ItemRoulette.Tests
             Assert.NotNull(ScreenLog.Find("Not enough Lunar Coins!"));
             Assert.True(TestSupport.State().InVoidDecision);
             Assert.Equal((uint)cost - 1, Coins());
+            Assert.DoesNotContain(NotificationManager.GetArchiveSnapshot(), e => e.Message.Contains("declined"));
 
             host.Execute($"coins 1 {cost + 1}");
             host.Execute("key C");
 
             Assert.False(TestSupport.State().InVoidDecision);
+            Assert.Single(NotificationManager.GetArchiveSnapshot(), e => e.Message.Contains("declined"));
             Assert.Equal(1u, Coins());
             Assert.Equal(0, ItemCount(TestSupport.Player()));
             Assert.Equal(0, RouletteManager.Instance.GetVoidCurseStacks(TestSupport.Player()));
