@@ -389,14 +389,14 @@ namespace ItemRoulette.UI
             ux += 80f;
 
             // This button only previews a price: nothing is sent to the host, master is passed
-            // as-is, and the toast appears only when RouletteUI exists.
+            // as-is, and the toast appears only when CasinoRouletteUI exists.
             if (GUI.Button(new Rect(ux, uy, 88f, 22f), Localization.Get("☠ Цена жизни", "☠ Life Price"), _buttonStyleBad))
             {
                 // Calculate life price locally for preview
                 var (total, levelStage, itemSum) = CasinoRouletteHelper.CalculateLifeBetPrice(master);
-                if (RouletteUI.Instance != null)
+                if (CasinoRouletteUI.Instance != null)
                 {
-                    RouletteUI.Instance.ShowToast(
+                    CasinoRouletteUI.Instance.ShowToast(
                         Localization.Format("[Цена Жизни] Итого: ${0} (Ур*Этап: ${1} | Вещи: ${2})", "[Life Price] Total: ${0} (Lvl*Stage: ${1} | Items: ${2})", total, levelStage, itemSum),
                         new Color(1f, 0.4f, 0.4f), 5f);
                 }
