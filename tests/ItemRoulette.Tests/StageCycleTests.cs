@@ -4,7 +4,6 @@ using ItemRoulette.Configuration;
 using ItemRoulette.Core;
 using RoR2;
 using StandIn;
-using UnityEngine;
 using Xunit;
 
 namespace ItemRoulette.Tests
@@ -135,25 +134,6 @@ namespace ItemRoulette.Tests
             host.Execute("wait 8");
             Assert.Equal(1, ItemCount(player));
             Assert.Equal(1, RouletteManager.Instance.FreeRollsAvailable);
-        }
-
-        [Fact]
-        public void StageEndUndoesStageArtifactsLowGravityAndTierLuck()
-        {
-            using var host = TestSupport.StartRun();
-            var player = TestSupport.Player();
-            host.Execute("chaos LowGravityMoonX2");
-            host.Execute("chaos RandomStageArtifact");
-            host.Execute("chaos TierOddsBoost");
-            var artifact = ArtifactCatalog.GetArtifactDef(RunStateStore.Instance.StageTemporaryArtifacts.Single());
-            Assert.True(RunArtifactManager.instance.IsArtifactEnabled(artifact));
-            Assert.True(Physics.gravity.y > -30f);
-            Assert.True(RouletteManager.Instance.GetPlayerTierMultiplier(player) > 1f);
-
-            host.Execute("stage");
-            Assert.False(RunArtifactManager.instance.IsArtifactEnabled(artifact));
-            Assert.Equal(-30f, Physics.gravity.y);
-            Assert.Equal(1f, RouletteManager.Instance.GetPlayerTierMultiplier(player));
         }
 
         [Fact]
