@@ -1440,7 +1440,7 @@ namespace ItemRoulette.Core
                 
                 if (masterPrefab == null)
                 {
-                    string baseBodyName = summoner.gameObject.name.Replace("(Clone)", "").Trim();
+                    string baseBodyName = body.gameObject.name.Replace("(Clone)", "").Replace("Body", "").Trim();
                     masterPrefab = MasterCatalog.FindMasterPrefab(baseBodyName) ??
                                    MasterCatalog.FindMasterPrefab(baseBodyName + "MonsterMaster") ??
                                    MasterCatalog.FindMasterPrefab("CommandoMonsterMaster");
