@@ -53,6 +53,11 @@ namespace ItemRoulette.Core
             }
 
             ApplyBodyModifications();
+
+            if (!_isStunned)
+            {
+                ActivateCombatAI();
+            }
         }
 
         private void ApplyBodyModifications()

@@ -171,6 +171,13 @@ namespace ItemRoulette.Tests
             Assert.All(ais, ai => Assert.True(ai.enabled));
             Assert.All(ais, ai => Assert.Equal(p.GetBody().gameObject, ai.currentEnemy.gameObject));
             Assert.All(drones, d => Assert.True(d.skillLocator.primary.enabled));
+            // With no stun time they target the player at once.
+            ModConfig.HostileDroneStunDuration.Value = 0f;
+            Fire(p, HostileDroneSquad, crown);
+            var unstunned = Npcs(TeamIndex.Monster).Where(b => b.master.GetComponent<HostileDroneController>() != null).Except(drones)
+                .SelectMany(d => d.master.GetComponents<RoR2.CharacterAI.BaseAI>()).ToList();
+            Assert.NotEmpty(unstunned);
+            Assert.All(unstunned, ai => Assert.Equal(p.GetBody().gameObject, ai.currentEnemy.gameObject));
 
             // A mandatory lunar/void spin runs for the player and stops at the take-or-decline choice.
             int rolls = TestSupport.State().TotalRolls;
