@@ -191,10 +191,15 @@ namespace ItemRoulette.Core
         public static string Format(string ru, string en, params object[] args)
         {
             if (!String.IsNullOrEmpty(ru) && ru.StartsWith("ITEMROULETTE_")) {
-                var argsWithFallback = new object[args.Length + 1];
-                argsWithFallback[0] = en;
-                Array.Copy(args, 0, argsWithFallback, 1, args.Length);
-                return Format(ru, argsWithFallback);
+                var tokenFmt = Get(ru, en, en);
+                try
+                {
+                    return string.Format(tokenFmt, args);
+                }
+                catch
+                {
+                    return tokenFmt;
+                }
             }
 
             var fmt = IsRussian ? ru : en;
