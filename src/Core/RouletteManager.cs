@@ -961,10 +961,17 @@ namespace ItemRoulette.Core
 
             if (totalFree > 0)
             {
-                // The whole total goes into the plain free-roll counter, even when
-                // MountainShrineGrantsBossRolls is set; only the message in
-                // OnMountainShrineActivated changes with it.
-                FreeRollsAvailable += totalFree;
+                // When MountainShrineGrantsBossRolls is set, the shrine bonus goes into the boss
+                // free-roll counter and only the base award into the plain counter.
+                if (ModConfig.MountainShrineGrantsBossRolls.Value)
+                {
+                    FreeRollsAvailable += baseFree;
+                    FreeBossRollsAvailable += bonusFree;
+                }
+                else
+                {
+                    FreeRollsAvailable += totalFree;
+                }
                 try
                 {
                     // The breakdown text is only appended when shrines added a bonus; a base-only
