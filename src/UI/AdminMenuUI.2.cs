@@ -231,7 +231,7 @@ namespace ItemRoulette.UI
 
                 if (GUI.Button(new Rect(curX, btnY, 78, 22), Localization.Get("★ Казино", "★ Casino"), _buttonStyleGood))
                 {
-                    _isOpen = false;
+                    SetOpen(false);
                     CasinoRouletteUI.Instance?.Open();
                 }
                 curX += 82;
