@@ -860,7 +860,10 @@ namespace ItemRoulette.UI
                 {
                     DrawTopReelBanner(hud);
                 }
-                else DrawToastNotification(RouletteUI.GetInventoryFieldRect(hud));
+                else
+                {
+                    DrawToastNotification(RouletteUI.GetInventoryFieldRect(hud));
+                }
 
                 if (_isWindowOpen)
                 {
