@@ -396,8 +396,13 @@ public static class GUIHelper
     {
         if (_cursorTexture != null && _isNativeCursorLoaded) return;
 
+        var previousTexture = _cursorTexture;
         if (TryLoadNativeRoR2Cursor())
         {
+            if (previousTexture != null && !_isNativeCursorLoaded && previousTexture != _cursorTexture)
+            {
+                Object.Destroy(previousTexture);
+            }
             _isNativeCursorLoaded = true;
             return;
         }
