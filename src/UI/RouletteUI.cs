@@ -102,6 +102,7 @@ namespace ItemRoulette.UI
             bool autoSpin = preserveAutoSpin && IsAutoSpinActive;
 
             _state = BannerState.Hidden;
+            _spinRequestInFlight = false;
             _spinTimer = 0f;
             _visibilityTimer = 0f;
             _currentScrollX = 0f;
@@ -178,6 +179,10 @@ namespace ItemRoulette.UI
 
                 // Otherwise finish the spin normally
                 FinishSpin();
+                if (_state == BannerState.VoidDecision)
+                {
+                    HandleSceneExitTransition();
+                }
             }
         }
 
@@ -456,7 +461,7 @@ namespace ItemRoulette.UI
                                 itemPicked = true;
                             }
                         }
-                        else if (_wonItem.PickupDef.equipmentIndex != EquipmentIndex.None)
+                        else if (_state == BannerState.VoidDecision && _wonItem.PickupDef.equipmentIndex != EquipmentIndex.None)
                         {
                             if (master.inventory.currentEquipmentIndex == _wonItem.PickupDef.equipmentIndex && _voidItemBaselineEquipment != _wonItem.PickupDef.equipmentIndex)
                             {

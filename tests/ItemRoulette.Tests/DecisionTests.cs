@@ -106,6 +106,17 @@ namespace ItemRoulette.Tests
             Assert.False(TestSupport.State().InVoidDecision);
             Assert.Equal(first, inv.currentEquipmentIndex);
             Assert.Contains(Interactables.Droplets, d => d.Info.pickup.pickupIndex == second && d.PickedUpBy == null);
+
+            // Without the choice the equipment is given at the claim, and the banner still shows it.
+            ModConfig.EnableEquipmentDropChoice.Value = false;
+            host.Execute("spawn equipmentbarrel");
+            host.Execute("open equipmentbarrel");
+            host.Execute("key B");
+            var third = TestSupport.State().PendingAward;
+            TestSupport.StepUntil(() => TestSupport.State().PendingAward == null);
+            host.Execute("wait 0.5");
+            Assert.Equal(third.PickupDef.equipmentIndex, inv.currentEquipmentIndex);
+            Assert.NotNull(ScreenLog.Find($"ROULETTE: WON {third.LocalizedName}"));
         }
 
         [Fact]
