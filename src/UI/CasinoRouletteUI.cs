@@ -328,6 +328,8 @@ namespace ItemRoulette.UI
             if (Run.instance == null)
             {
                 if (_isWindowOpen) Close();
+                _spinRequestInFlight = false;
+                _pendingSpinTxId = null;
                 return;
             }
 
