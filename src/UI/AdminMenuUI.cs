@@ -235,7 +235,7 @@ namespace ItemRoulette.UI
             if (!_isOpen) return;
             if (RoR2.Run.instance == null) return;
 
-            // [UI-LOCK-FIX] During chat/search typing: disable GUI controls so typing never unlocks the cursor.
+            // During chat/search typing: disable GUI controls so typing never unlocks the cursor.
             bool prevGuiEnabled = GUI.enabled;
             if (GUIHelper.IsTypingOrInputBlocked()) GUI.enabled = false;
 
@@ -306,7 +306,7 @@ namespace ItemRoulette.UI
             }
             ux += 86f;
 
-            // ★ [CasinoRouletteUI v2.9] Кнопка перехода в новый UI Казино
+            // ★ Кнопка перехода в новый UI Казино
             if (GUI.Button(new Rect(ux, uy, 78f, 22f), Localization.Get("★ Казино", "★ Casino"), _buttonStyleGood))
             {
                 // Clearing the flag makes the next OnGUI pass return at once, so the panel stops
@@ -481,7 +481,7 @@ namespace ItemRoulette.UI
             }
             finally
             {
-                GUI.enabled = prevGuiEnabled;  // [UI-LOCK-FIX] always restore
+                GUI.enabled = prevGuiEnabled;  // always restore
             }
         }
 
