@@ -728,7 +728,7 @@ namespace ItemRoulette.Core
 
                     case ChaosEventType.DoubleGold:
                         {
-                            uint currentGold = (uint)master.money;
+                            uint currentGold = master.money;
                             master.GiveMoney(currentGold, true);
                             executedDef.SetDescriptionFromToken("ITEMROULETTE_CHAOS_DOUBLE_GOLD_RESULT", currentGold);
                             break;
@@ -896,7 +896,7 @@ namespace ItemRoulette.Core
                                         {
                                             damage = finalDamage,
                                             position = body.corePosition,
-                                            damageType = (DamageTypeCombo)DamageType.NonLethal
+                                            damageType = DamageType.NonLethal
                                         };
                                         health.TakeDamage(damageInfo);
                                     }

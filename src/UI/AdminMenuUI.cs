@@ -423,11 +423,11 @@ namespace ItemRoulette.UI
             var chances = ChaosEventManager.CalculateChances(master, RouletteManager.Instance.FiftyFiftyActive);
             int nextCost = RouletteManager.Instance.GetCurrentCost();
             int freeRolls = RouletteManager.Instance.FreeRollsAvailable;
-            uint goldBal = (uint)(master != null ? master.money : 0);
+            uint goldBal = master != null ? master.money : 0;
 
             // Without a master, the rarity multiplier defaults to 1, which keeps the tag below
             // hidden.
-            float currentRarityMultiplier = master != null ? (float)RouletteManager.Instance.GetPlayerTierMultiplier(master) : 1f;
+            float currentRarityMultiplier = master != null ? RouletteManager.Instance.GetPlayerTierMultiplier(master) : 1f;
             string multTag = "";
             // The tag appears only when the multiplier differs from 1 by more than 0.01: green
             // above 1 and red below it, with two decimals, so 1.25 shows as x1.25.

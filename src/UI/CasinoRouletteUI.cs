@@ -1363,7 +1363,7 @@ namespace ItemRoulette.UI
         private void DrawCasinoSidebar(float sideX, float startY, float sideW)
         {
             CharacterMaster player = GetLocalMaster();
-            uint money = (uint)(player != null ? player.money : 0);
+            uint money = player != null ? player.money : 0;
             uint lunar = 0;
             if (player?.playerCharacterMasterController?.networkUser != null)
             {
@@ -1668,7 +1668,7 @@ namespace ItemRoulette.UI
         private void OnFeltCellClicked(CasinoBetType type, int targetNumber, int mouseButton)
         {
             CharacterMaster master = GetLocalMaster();
-            uint playerMoney = (uint)(master != null ? master.money : 0);
+            uint playerMoney = master != null ? master.money : 0;
 
             if (mouseButton == 0) // Left Click (Place/Add)
             {
@@ -1799,7 +1799,7 @@ namespace ItemRoulette.UI
         private int GetEffectiveStake()
         {
             CharacterMaster player = GetLocalMaster();
-            uint money = (uint)(player != null ? player.money : 0);
+            uint money = player != null ? player.money : 0;
             if (money < 25) return 0;
 
             if (_selectedChipDenomination == -1) // MAX / ALL-IN mode

@@ -1314,7 +1314,7 @@ namespace ItemRoulette.UI
                     int freeStacks = RouletteManager.Instance.FreeRollsAvailable;
                     int dynamicCost = RouletteManager.Instance.GetCurrentCost();
                     var playerMaster = this.GetLocalMaster();
-                    uint playerMoney = (uint)(playerMaster != null ? playerMaster.money : 0);
+                    uint playerMoney = playerMaster != null ? playerMaster.money : 0;
                     bool canAfford = isNextRollFree || ((long)playerMoney >= dynamicCost);
 
                     bool showChance = ModConfig.IsChaosSystemActive && ModConfig.ShowChanceWidgetInUI.Value;
