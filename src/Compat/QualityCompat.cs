@@ -267,8 +267,7 @@ namespace ItemRoulette.Compat
                 var group = _getItemQualityGroupMethod.Invoke(null, new object[] { itemIndex });
                 if (group != null && _baseItemIndexField != null)
                 {
-                    var baseIdx = _baseItemIndexField.GetValue(group);
-                    if (baseIdx is ItemIndex baseIndex && baseIndex != ItemIndex.None)
+                    if (_baseItemIndexField.GetValue(group) is ItemIndex baseIndex && baseIndex != ItemIndex.None)
                         return baseIndex;
                 }
             }
@@ -453,8 +452,7 @@ namespace ItemRoulette.Compat
                 var upgradableItems = new List<(ItemIndex currentIndex, ItemIndex upgradedIndex, QualityTierCompat upgradedTier, ItemIndex baseIndex)>();
 
                 // Iterate over all items in inventory
-                var itemAcquisitionOrder = master.inventory.itemAcquisitionOrder;
-                foreach (var itemIndex in itemAcquisitionOrder)
+                foreach (var itemIndex in master.inventory.itemAcquisitionOrder)
                 {
                     if (master.inventory.GetItemCountEffective(itemIndex) <= 0) continue;
 
@@ -524,8 +522,7 @@ namespace ItemRoulette.Compat
                 var downgradableItems = new List<(ItemIndex currentIndex, ItemIndex downgradedIndex, QualityTierCompat currentTier, QualityTierCompat targetTier)>();
 
                 // Iterate over all items in inventory
-                var itemAcquisitionOrder = master.inventory.itemAcquisitionOrder;
-                foreach (var itemIndex in itemAcquisitionOrder)
+                foreach (var itemIndex in master.inventory.itemAcquisitionOrder)
                 {
                     if (master.inventory.GetItemCountEffective(itemIndex) <= 0) continue;
 

@@ -1300,7 +1300,6 @@ namespace ItemRoulette.Core
                 var allDefs = ItemCatalog.allItemDefs;
                 if (allDefs.Length > 0)
                 {
-                    allDefs = ItemCatalog.allItemDefs;
                     foreach (var def in allDefs)
                     {
                         if (def != null && def.tier == (ItemTier)13 && def.itemIndex != ItemIndex.None && !candidateItems.Contains(def.itemIndex))
@@ -1435,8 +1434,7 @@ namespace ItemRoulette.Core
 
             try
             {
-                BodyIndex bodyIndex = body.bodyIndex;
-                GameObject masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindAiMasterIndexForBody(bodyIndex));
+                GameObject masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindAiMasterIndexForBody(body.bodyIndex));
                 
                 if (masterPrefab == null)
                 {

@@ -362,7 +362,6 @@ namespace ItemRoulette.Hooks
             {
                 bool isLunarScav = name.Contains("lunar") || self.lunarChance >= 1f;
                 int playerCount = (Run.instance != null && Run.instance.participatingPlayerCount > 0) ? Run.instance.participatingPlayerCount : (PlayerCharacterMasterController.instances?.Count ?? 1);
-                int playerCountSafe = playerCount;
                 
                 if (isLunarScav)
                 {
@@ -376,7 +375,7 @@ namespace ItemRoulette.Hooks
                     {
                         itemCount = backpackBehavior.totalItems;
                     }
-                    int spinsPerPlayer = Mathf.CeilToInt((float)itemCount / Mathf.Max(1, playerCountSafe));
+                    int spinsPerPlayer = Mathf.CeilToInt((float)itemCount / Mathf.Max(1, playerCount));
                     ServerEvents.Broadcast($"<color=#FFE853>[ItemRoulette:FreeRollAll:{spinsPerPlayer}] {pName} открыл Мешок Мусорщика! Всем игрокам начислено по {spinsPerPlayer} бесплатных круток ({itemCount} на команду с округлением)!</color>");
                 }
             }

@@ -138,8 +138,7 @@ namespace ItemRoulette.UI
             {
                 if (!ModConfig.IsAdminPanelActive)
                 {
-                    var shell = RouletteUI.Instance;
-                    shell?.ShowToast(Localization.Get("<color=#FF5555>[АДМИН] Панель отключена в настройках хоста.</color>", "<color=#FF5555>[ADMIN] Panel is disabled in host settings.</color>"), new Color(1f, 0.4f, 0.4f), 3f);
+                    RouletteUI.Instance?.ShowToast(Localization.Get("<color=#FF5555>[АДМИН] Панель отключена в настройках хоста.</color>", "<color=#FF5555>[ADMIN] Panel is disabled in host settings.</color>"), new Color(1f, 0.4f, 0.4f), 3f);
                     if (_isOpen) SetOpen(false);
                     return;
                 }

@@ -997,7 +997,7 @@ namespace ItemRoulette.UI
                     Color stripeShadow = pocket.ChaosPolarity == ChaosPolarity.Good ? new Color(0.02f, 0.12f, 0.04f, 0.95f) : new Color(0.14f, 0.02f, 0.04f, 0.95f);
                     
                     Matrix4x4 oldMat = GUI.matrix;
-                    Vector2 pivot = new Vector2(stripeRect.center.x, stripeRect.center.y);
+                    Vector2 pivot = stripeRect.center;
                     GUIUtility.RotateAroundPivot(4f, pivot);
                     
                     _questionMarkStyle.fontSize = 18;
@@ -1026,9 +1026,7 @@ namespace ItemRoulette.UI
 
                 if (pocket.Number == _itemBetTargetNumber && _isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
                 {
-                    var (icon, rawIcon, iconUv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(_playerAvailableItems[_selectedItemIdxIndex]), null);
-                    Texture tex = rawIcon;
-                    Rect uv = iconUv;
+                    var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(_playerAvailableItems[_selectedItemIdxIndex]), null);
                     if (tex != null)
                     {
                         Rect ibr = new Rect(cardRect.x + 4, cardRect.y + 4, 22, 22);
@@ -1467,9 +1465,7 @@ namespace ItemRoulette.UI
                 GUIHelper.DrawBorder(iBox, _isItemBetActive ? new Color(0.2f, 0.9f, 0.4f) : new Color(0.35f, 0.4f, 0.5f), 1);
                 ItemIndex cur = _playerAvailableItems[_selectedItemIdxIndex];
                 string iName = ChaosEventManager.GetItemName(cur);
-                var (icon, rawIcon, iconUv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(cur), null);
-                Texture tex = rawIcon;
-                Rect uv = iconUv;
+                var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(cur), null);
                 Rect ir2 = new Rect(iBox.x + 2, iBox.y + 2, 22f, 22f);
                 if (tex != null) GUI.DrawTextureWithTexCoords(ir2, tex, uv);
                 else GUIHelper.DrawRect(ir2, Color.gray);
@@ -1905,9 +1901,7 @@ namespace ItemRoulette.UI
         private void DrawItemBadge(Rect cellRect, ItemIndex item)
         {
             Rect ibr = new Rect(cellRect.x + 2f, cellRect.yMax - 18f, 16f, 16f);
-            var (icon, rawIcon, iconUv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(item), null);
-            Texture tex = rawIcon;
-            Rect uv = iconUv;
+            var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(item), null);
             if (tex != null)
             {
                 GUI.DrawTextureWithTexCoords(ibr, tex, uv);

@@ -52,7 +52,7 @@ public static class GUIHelper
             try
             {
                 var instance = _chatBoxInstanceField.GetValue(null) as ChatBox;
-                if (instance != null && instance != null && instance.inputField != null && instance.inputField.isFocused)
+                if (instance != null && instance.inputField != null && instance.inputField.isFocused)
                 {
                     return true;
                 }
@@ -67,8 +67,7 @@ public static class GUIHelper
 
         // Any IMGUI control holding keyboard focus has a nonzero id, and this covers text fields
         // drawn by this mod as well.
-        var selectedGui = GUIUtility.keyboardControl;
-        if (selectedGui != 0)
+        if (GUIUtility.keyboardControl != 0)
         {
             return true;
         }

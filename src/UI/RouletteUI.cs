@@ -1811,7 +1811,7 @@ namespace ItemRoulette.UI
                             : new Color(0.14f, 0.02f, 0.04f, 0.95f);
 
                         Matrix4x4 oldMatrix = GUI.matrix;
-                        Vector2 pivot = new Vector2(badgeRect.center.x, badgeRect.center.y);
+                        Vector2 pivot = badgeRect.center;
 
                         GUIUtility.RotateAroundPivot(4f, pivot);
 
