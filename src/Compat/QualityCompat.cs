@@ -103,10 +103,10 @@ namespace ItemRoulette.Compat
 
                         if (_configsGeneralType != null)
                         {
-                            var prop = _configsGeneralType.GetField("GlobalQualityChance", BindingFlags.Static | BindingFlags.Public);
-                            if (prop != null)
+                            var chanceField = _configsGeneralType.GetField("GlobalQualityChance", BindingFlags.Static | BindingFlags.Public);
+                            if (chanceField != null)
                             {
-                                var configEntry = prop.GetValue(null);
+                                var configEntry = chanceField.GetValue(null);
                                 if (configEntry != null)
                                 {
                                     _globalQualityChanceEntry = configEntry;
@@ -351,10 +351,10 @@ namespace ItemRoulette.Compat
 
                 if (rollSuccess)
                 {
-                    QualityTierCompat diceRoll;
+                    QualityTierCompat rolledTier;
                     if (minTier > QualityTierCompat.None)
                     {
-                        diceRoll = minTier;
+                        rolledTier = minTier;
                     }
                     else
                     {
@@ -366,17 +366,17 @@ namespace ItemRoulette.Compat
                         float roll = UnityEngine.Random.value * 100f;
                         
                         if (roll > 98f)
-                            diceRoll = QualityTierCompat.Legendary;
+                            rolledTier = QualityTierCompat.Legendary;
                         else if (roll > 88f)
-                            diceRoll = QualityTierCompat.Epic;
+                            rolledTier = QualityTierCompat.Epic;
                         else if (roll > 60f)
-                            diceRoll = QualityTierCompat.Rare;
+                            rolledTier = QualityTierCompat.Rare;
                         else
-                            diceRoll = QualityTierCompat.Uncommon;
+                            rolledTier = QualityTierCompat.Uncommon;
                     }
 
                     // Get the new pickup index of targeted quality tier
-                    var upgradedPickup = GetPickupIndexOfQuality(basePickup, diceRoll);
+                    var upgradedPickup = GetPickupIndexOfQuality(basePickup, rolledTier);
 
                     // Fall back to another tier if the targeted pickup is not found
                     if (upgradedPickup == PickupIndex.none || upgradedPickup == basePickup)

@@ -551,10 +551,10 @@ namespace ItemRoulette.Core
             }
             catch { }
 
-            float mis = Mathf.Min(ModConfig.MaxLunarVoidBonusCap.Value, lunarVoidCount * ModConfig.LunarVoidChancePerItem.Value);
+            float lunarVoidBonus = Mathf.Min(ModConfig.MaxLunarVoidBonusCap.Value, lunarVoidCount * ModConfig.LunarVoidChancePerItem.Value);
 
-            float goodFinal = hasGood ? (ModConfig.BaseGoodEventChance.Value + mis + (cloverCount * ModConfig.CloverBonusPerItem.Value)) : 0f;
-            float badFinal = hasBad ? (ModConfig.BaseBadEventChance.Value + mis + (badLuckCount * ModConfig.PurityPenaltyPerItem.Value)) : 0f;
+            float goodFinal = hasGood ? (ModConfig.BaseGoodEventChance.Value + lunarVoidBonus + (cloverCount * ModConfig.CloverBonusPerItem.Value)) : 0f;
+            float badFinal = hasBad ? (ModConfig.BaseBadEventChance.Value + lunarVoidBonus + (badLuckCount * ModConfig.PurityPenaltyPerItem.Value)) : 0f;
 
             // Clamp minimum levels
             goodFinal = Mathf.Max(0f, goodFinal);
@@ -2629,11 +2629,11 @@ namespace ItemRoulette.Core
                         // Stun the drone and disable its skills while it reboots
                         if (stunDur > 0f)
                         {
-                            var shock = subBody.GetComponent<SetStateOnHurt>();
-                            if (shock != null)
+                            var stunner = subBody.GetComponent<SetStateOnHurt>();
+                            if (stunner != null)
                             {
-                                shock.canBeStunned = true;
-                                shock.SetStun(stunDur);
+                                stunner.canBeStunned = true;
+                                stunner.SetStun(stunDur);
                             }
 
                             if (subBody.skillLocator != null)

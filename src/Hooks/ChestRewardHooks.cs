@@ -242,7 +242,7 @@ namespace ItemRoulette.Hooks
             if (InteractableClassifier.IsLunarChestName(name))
             {
                 string playerName = PlayerUtil.GetMasterDisplayName(master);
-                string steamId = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
+                string identifier = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
                 
                 if (ModConfig.LunarChestRewardAllPlayers.Value)
                 {
@@ -250,7 +250,7 @@ namespace ItemRoulette.Hooks
                 }
                 else
                 {
-                    ServerEvents.Broadcast("<color=#38BDF8>[ItemRoulette:FreeLunarRoll:" + steamId + ":1] " + playerName + " открыл Лунную Капсулу! Начислена 1 бесплатная крутка Лунных предметов.</color>");
+                    ServerEvents.Broadcast("<color=#38BDF8>[ItemRoulette:FreeLunarRoll:" + identifier + ":1] " + playerName + " открыл Лунную Капсулу! Начислена 1 бесплатная крутка Лунных предметов.</color>");
                 }
                 return;
             }
@@ -262,7 +262,7 @@ namespace ItemRoulette.Hooks
 
             ConsumeOpenerSaleStarsServer(self.gameObject, ref master, out int bonusStarsCount, out List<(QualityTierCompat Quality, int Count)> starEntries);
             string pName = PlayerUtil.GetMasterDisplayName(master);
-            string pSteamID = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
+            string pIdentifier = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
             int totalRolls = 1 + bonusStarsCount;
             bool hasOpenerStar = bonusStarsCount > 0;
             string bonusText = hasOpenerStar ? $" (Выгодная звезда: x{totalRolls})!" : "!";
@@ -305,8 +305,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#38EF7D>[ItemRoulette:FreeQualityEquipmentRoll:{pSteamID}:{qualityEqRolls}] {{0}} открыл Бочку снаряжения качества!{bonusText} Начислено {qualityEqRolls} бесплатных круток снаряжения с гарантированным качеством.</color>",
-                        $"<color=#38EF7D>[ItemRoulette:FreeQualityEquipmentRoll:{pSteamID}:{qualityEqRolls}] {{0}} opened Quality Equipment Barrel!{bonusTextEng} Awarded {qualityEqRolls} guaranteed Quality equipment spins.</color>",
+                        $"<color=#38EF7D>[ItemRoulette:FreeQualityEquipmentRoll:{pIdentifier}:{qualityEqRolls}] {{0}} открыл Бочку снаряжения качества!{bonusText} Начислено {qualityEqRolls} бесплатных круток снаряжения с гарантированным качеством.</color>",
+                        $"<color=#38EF7D>[ItemRoulette:FreeQualityEquipmentRoll:{pIdentifier}:{qualityEqRolls}] {{0}} opened Quality Equipment Barrel!{bonusTextEng} Awarded {qualityEqRolls} guaranteed Quality equipment spins.</color>",
                         pName), null);
                 }
             }
@@ -338,8 +338,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#FF9520>[ItemRoulette:FreeEquipmentRoll:{pSteamID}:{eqNormalRolls}] {{0}} открыл Сундук снаряжения!{bonusText} Начислено {eqNormalRolls} бесплатных круток снаряжения.</color>",
-                        $"<color=#FF9520>[ItemRoulette:FreeEquipmentRoll:{pSteamID}:{eqNormalRolls}] {{0}} opened Equipment Chest!{bonusTextEng} Awarded {eqNormalRolls} free equipment spins.</color>",
+                        $"<color=#FF9520>[ItemRoulette:FreeEquipmentRoll:{pIdentifier}:{eqNormalRolls}] {{0}} открыл Сундук снаряжения!{bonusText} Начислено {eqNormalRolls} бесплатных круток снаряжения.</color>",
+                        $"<color=#FF9520>[ItemRoulette:FreeEquipmentRoll:{pIdentifier}:{eqNormalRolls}] {{0}} opened Equipment Chest!{bonusTextEng} Awarded {eqNormalRolls} free equipment spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -351,8 +351,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityEquipmentRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток снаряжения с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityEquipmentRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} equipment spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityEquipmentRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток снаряжения с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityEquipmentRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} equipment spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }
@@ -382,17 +382,17 @@ namespace ItemRoulette.Hooks
             else if (InteractableClassifier.IsVoidCradle(self.gameObject, name))
             {
                 DropStateManager.LastVoidRewardTime = Time.time;
-                ServerEvents.Broadcast("<color=#D070FF>[ItemRoulette:VoidChoice:" + pSteamID + ":1] " + pName + " открыл Колыбель Бездны! Предоставлен выбор бесплатной крутки Бездны.</color>");
+                ServerEvents.Broadcast("<color=#D070FF>[ItemRoulette:VoidChoice:" + pIdentifier + ":1] " + pName + " открыл Колыбель Бездны! Предоставлен выбор бесплатной крутки Бездны.</color>");
             }
             else if (InteractableClassifier.IsVoidPotential(self.gameObject, name))
             {
                 DropStateManager.LastVoidRewardTime = Time.time;
-                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidPotentialRoll:" + pSteamID + ":1] " + pName + " открыл Потенциал Бездны! Начислена 1 бесплатная крутка (80% зеленый / 15% красный / 5% босс)!</color>");
+                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidPotentialRoll:" + pIdentifier + ":1] " + pName + " открыл Потенциал Бездны! Начислена 1 бесплатная крутка (80% зеленый / 15% красный / 5% босс)!</color>");
             }
             else if (InteractableClassifier.IsVoidChestName(name))
             {
                 DropStateManager.LastVoidRewardTime = Time.time;
-                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidRoll:" + pSteamID + ":1] " + pName + " открыл Бездонный Сундук! Начислена 1 бесплатная крутка Бездны (Уровни III или выше)!</color>");
+                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidRoll:" + pIdentifier + ":1] " + pName + " открыл Бездонный Сундук! Начислена 1 бесплатная крутка Бездны (Уровни III или выше)!</color>");
             }
             else if (QualityCompat.IsQualityLoaded && InteractableClassifier.IsQualityChestName(name))
             {
@@ -426,8 +426,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#38EF7D>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qualityRolls}] {{0}} открыл {qTypeName}!{bonusText} Начислено {qualityRolls} бесплатных круток с гарантированным качеством.</color>",
-                        $"<color=#38EF7D>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qualityRolls}] {{0}} opened {qTypeName}!{bonusTextEng} Awarded {qualityRolls} guaranteed Quality spins.</color>",
+                        $"<color=#38EF7D>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qualityRolls}] {{0}} открыл {qTypeName}!{bonusText} Начислено {qualityRolls} бесплатных круток с гарантированным качеством.</color>",
+                        $"<color=#38EF7D>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qualityRolls}] {{0}} opened {qTypeName}!{bonusTextEng} Awarded {qualityRolls} guaranteed Quality spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -439,8 +439,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{(qEntryCount * qMult)}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{(qEntryCount * qMult)} круток с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{(qEntryCount * qMult)}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{(qEntryCount * qMult)} spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{(qEntryCount * qMult)}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{(qEntryCount * qMult)} круток с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{(qEntryCount * qMult)}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{(qEntryCount * qMult)} spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }
@@ -474,8 +474,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{legendaryRolls}] {{0}} открыл Золотой Сундук!{bonusText} Начислено {legendaryRolls} бесплатных круток ЛЕГЕНДАРНЫХ предметов.</color>",
-                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{legendaryRolls}] {{0}} opened Legendary Chest!{bonusTextEng} Awarded {legendaryRolls} free LEGENDARY spins.</color>",
+                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{legendaryRolls}] {{0}} открыл Золотой Сундук!{bonusText} Начислено {legendaryRolls} бесплатных круток ЛЕГЕНДАРНЫХ предметов.</color>",
+                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{legendaryRolls}] {{0}} opened Legendary Chest!{bonusTextEng} Awarded {legendaryRolls} free LEGENDARY spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -487,8 +487,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} легендарных круток с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} Legendary spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} легендарных круток с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} Legendary spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }
@@ -522,8 +522,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pSteamID}:{regularRolls}] {{0}} открыл сундук!{bonusText} Начислено {regularRolls} бесплатных круток рулетки.</color>",
-                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pSteamID}:{regularRolls}] {{0}} opened chest!{bonusTextEng} Awarded {regularRolls} free roulette spins.</color>",
+                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pIdentifier}:{regularRolls}] {{0}} открыл сундук!{bonusText} Начислено {regularRolls} бесплатных круток рулетки.</color>",
+                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pIdentifier}:{regularRolls}] {{0}} opened chest!{bonusTextEng} Awarded {regularRolls} free roulette spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -535,8 +535,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }
@@ -613,26 +613,26 @@ namespace ItemRoulette.Hooks
             if (InteractableClassifier.IsVoidCradle(self.gameObject, name))
             {
                 string playerName = PlayerUtil.GetMasterDisplayName(master);
-                string steamId = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
+                string identifier = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
                 
                 DropStateManager.LastVoidRewardTime = Time.time;
-                ServerEvents.Broadcast("<color=#D070FF>[ItemRoulette:VoidChoice:" + steamId + ":1] " + playerName + " открыл Колыбель Бездны! Предоставлен выбор бесплатной крутки Бездны.</color>");
+                ServerEvents.Broadcast("<color=#D070FF>[ItemRoulette:VoidChoice:" + identifier + ":1] " + playerName + " открыл Колыбель Бездны! Предоставлен выбор бесплатной крутки Бездны.</color>");
                 return;
             }
 
             if (isVoid || InteractableClassifier.IsVoidPotential(self.gameObject, name))
             {
                 string playerName = PlayerUtil.GetMasterDisplayName(master);
-                string steamId = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
+                string identifier = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
                 
                 DropStateManager.LastVoidRewardTime = Time.time;
-                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidPotentialRoll:" + steamId + ":1] " + playerName + " открыл Потенциал Бездны! Начислена 1 бесплатная крутка (80% зеленый / 15% красный / 5% босс)!</color>");
+                ServerEvents.Broadcast("<color=#BF58FF>[ItemRoulette:FreeVoidPotentialRoll:" + identifier + ":1] " + playerName + " открыл Потенциал Бездны! Начислена 1 бесплатная крутка (80% зеленый / 15% красный / 5% босс)!</color>");
                 return;
             }
 
             ConsumeOpenerSaleStarsServer(self.gameObject, ref master, out int bonusStarsCount, out List<(QualityTierCompat Quality, int Count)> starEntries);
             string pName = PlayerUtil.GetMasterDisplayName(master);
-            string pSteamID = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
+            string pIdentifier = Uri.EscapeDataString(PlayerUtil.GetMasterIdentifier(master));
             int totalRolls = 1 + bonusStarsCount;
             bool hasOpenerStar = bonusStarsCount > 0;
             string bonusText = hasOpenerStar ? $" (Выгодная звезда: x{totalRolls})!" : "!";
@@ -690,8 +690,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{legendaryRolls}] {{0}} открыл Золотой Сундук!{bonusText} Начислено {legendaryRolls} бесплатных круток ЛЕГЕНДАРНЫХ предметов.</color>",
-                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{legendaryRolls}] {{0}} opened Legendary Chest!{bonusTextEng} Awarded {legendaryRolls} free LEGENDARY spins.</color>",
+                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{legendaryRolls}] {{0}} открыл Золотой Сундук!{bonusText} Начислено {legendaryRolls} бесплатных круток ЛЕГЕНДАРНЫХ предметов.</color>",
+                        $"<color=#FF5555>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{legendaryRolls}] {{0}} opened Legendary Chest!{bonusTextEng} Awarded {legendaryRolls} free LEGENDARY spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -703,8 +703,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} легендарных круток с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} Legendary spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} легендарных круток с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeLegendaryRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} Legendary spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }
@@ -738,8 +738,8 @@ namespace ItemRoulette.Hooks
                 else
                 {
                     ServerEvents.Broadcast(Localization.Format(
-                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pSteamID}:{regularRolls}] {{0}} открыл сундук!{bonusText} Начислено {regularRolls} бесплатных круток рулетки.</color>",
-                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pSteamID}:{regularRolls}] {{0}} opened chest!{bonusTextEng} Awarded {regularRolls} free roulette spins.</color>",
+                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pIdentifier}:{regularRolls}] {{0}} открыл сундук!{bonusText} Начислено {regularRolls} бесплатных круток рулетки.</color>",
+                        $"<color=#FFE853>[ItemRoulette:FreeRoll:{pIdentifier}:{regularRolls}] {{0}} opened chest!{bonusTextEng} Awarded {regularRolls} free roulette spins.</color>",
                         pName), null);
                     
                     foreach (var entry in starEntries)
@@ -751,8 +751,8 @@ namespace ItemRoulette.Hooks
                             string qName = QualityCompat.GetQualityName(q);
                             string qColor = ColorUtility.ToHtmlStringRGB(q.GetQualityColor());
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток с качеством {qName}.</color>",
-                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pSteamID}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} spin(s) with quality {q}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} активировал {qName} Выгодную звезду! Начислено +{qEntryCount} круток с качеством {qName}.</color>",
+                                $"<color=#{qColor}>[ItemRoulette:FreeQualityRoll:{pIdentifier}:{qEntryCount}:{(int)q}] {{0}} activated {q} Sale Star! Awarded +{qEntryCount} spin(s) with quality {q}.</color>",
                                 pName), null);
                         }
                     }

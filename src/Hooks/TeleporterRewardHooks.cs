@@ -190,16 +190,16 @@ namespace ItemRoulette.Hooks
                 if (body == null || body.master == null || body.master.inventory == null) return;
                 if (body.master.playerCharacterMasterController == null) return;
 
-                int raw = RouletteManager.GetSolitudeCount(body.master.inventory);
-                if (raw <= 0) return;
+                int solitudeCount = RouletteManager.GetSolitudeCount(body.master.inventory);
+                if (solitudeCount <= 0) return;
 
                 int baseFree = ModConfig.LongstandingSolitudeFreeRollsBase.Value;
-                int stackFree = (raw - 1) * ModConfig.LongstandingSolitudeFreeRollsPerStack.Value;
+                int stackFree = (solitudeCount - 1) * ModConfig.LongstandingSolitudeFreeRollsPerStack.Value;
                 int totalFree = baseFree + stackFree;
                 if (totalFree <= 0) return;
 
                 float baseMult = ModConfig.LongstandingSolitudeRarityMultiplierBase.Value;
-                float stackMult = (raw - 1) * ModConfig.LongstandingSolitudeRarityMultiplierPerStack.Value;
+                float stackMult = (solitudeCount - 1) * ModConfig.LongstandingSolitudeRarityMultiplierPerStack.Value;
                 string totalMult = (baseMult + stackMult).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 
                 string playerName = Core.PlayerUtil.GetMasterDisplayName(body.master);
@@ -209,7 +209,7 @@ namespace ItemRoulette.Hooks
                     ServerEvents.Broadcast(Localization.Format(
                         "<color=#4ADEDE>[ItemRoulette:FreeSolitudeRollAll:{0}:{1:F2}] {2} повысил уровень с 'Затяжным одиночеством' ({3} шт.)! Всем игрокам начислено +{0} бесплатных круток (множитель редкости +x{1:F2})!</color>",
                         "<color=#4ADEDE>[ItemRoulette:FreeSolitudeRollAll:{0}:{1:F2}] {2} leveled up with Longstanding Solitude (x{3})! All players awarded +{0} free spins (rarity multiplier +x{1:F2})!</color>",
-                        totalFree, totalMult, playerName, raw));
+                        totalFree, totalMult, playerName, solitudeCount));
                 }
                 else
                 {
@@ -217,7 +217,7 @@ namespace ItemRoulette.Hooks
                     ServerEvents.Broadcast(Localization.Format(
                         "<color=#4ADEDE>[ItemRoulette:FreeSolitudeRoll:{0}:{1}:{2:F2}] {3} повысил уровень с 'Затяжным одиночеством' ({4} шт.)! Начислено +{1} бесплатных круток (множитель редкости +x{2:F2})!</color>",
                         "<color=#4ADEDE>[ItemRoulette:FreeSolitudeRoll:{0}:{1}:{2:F2}] {3} leveled up with Longstanding Solitude (x{4})! Awarded +{1} free spins (rarity multiplier +x{2:F2})!</color>",
-                        ident, totalFree, totalMult, playerName, raw));
+                        ident, totalFree, totalMult, playerName, solitudeCount));
                 }
             }
             catch (Exception ex)
@@ -235,7 +235,7 @@ namespace ItemRoulette.Hooks
             if (DropStateManager.BossSaleStarAwardedThisStage) return;
             if (PlayerCharacterMasterController.instances == null) return;
 
-            ItemIndex destIdx = ItemCatalog.FindItemIndex("LowerPricedChestsConsumed");
+            ItemIndex lowerPricedChestsConsumedIndex = ItemCatalog.FindItemIndex("LowerPricedChestsConsumed");
             bool awardedAnyone = false;
 
             foreach (PlayerCharacterMasterController pcmc in PlayerCharacterMasterController.instances)
@@ -250,23 +250,23 @@ namespace ItemRoulette.Hooks
 
                 foreach (var starTuple in starsList)
                 {
-                    totalStarStacks += starTuple.Item2;
-                    if (starTuple.Item3 != Compat.QualityTierCompat.None)
+                    totalStarStacks += starTuple.Count;
+                    if (starTuple.Quality != Compat.QualityTierCompat.None)
                     {
-                        qualityStarStacks += starTuple.Item2;
-                        if (starTuple.Item3 > highestTier)
+                        qualityStarStacks += starTuple.Count;
+                        if (starTuple.Quality > highestTier)
                         {
-                            highestTier = starTuple.Item3;
+                            highestTier = starTuple.Quality;
                         }
                     }
 
-                    ItemIndex qualityConsumedIdx = Compat.QualityCompat.GetConsumedSaleStarIndex(starTuple.Item1);
-                    if (qualityConsumedIdx == ItemIndex.None) qualityConsumedIdx = destIdx;
+                    ItemIndex qualityConsumedIdx = Compat.QualityCompat.GetConsumedSaleStarIndex(starTuple.Index);
+                    if (qualityConsumedIdx == ItemIndex.None) qualityConsumedIdx = lowerPricedChestsConsumedIndex;
 
-                    pcmc.master.inventory.RemoveItemPermanent(starTuple.Item1, starTuple.Item2);
+                    pcmc.master.inventory.RemoveItemPermanent(starTuple.Index, starTuple.Count);
                     if (qualityConsumedIdx != ItemIndex.None)
                     {
-                        pcmc.master.inventory.GiveItemPermanent(qualityConsumedIdx, starTuple.Item2);
+                        pcmc.master.inventory.GiveItemPermanent(qualityConsumedIdx, starTuple.Count);
                     }
                 }
 
@@ -283,22 +283,22 @@ namespace ItemRoulette.Hooks
 
                     foreach (var starTuple in starsList)
                     {
-                        if (starTuple.Item3 != Compat.QualityTierCompat.None && ModConfig.SaleStarQualityGuaranteesMinimumTier.Value)
+                        if (starTuple.Quality != Compat.QualityTierCompat.None && ModConfig.SaleStarQualityGuaranteesMinimumTier.Value)
                         {
-                            string qualName = Compat.QualityCompat.GetQualityName(starTuple.Item3);
-                            string hexColor = ColorUtility.ToHtmlStringRGB(Compat.QualityCompat.GetQualityColor(starTuple.Item3));
+                            string qualName = Compat.QualityCompat.GetQualityName(starTuple.Quality);
+                            string hexColor = ColorUtility.ToHtmlStringRGB(Compat.QualityCompat.GetQualityColor(starTuple.Quality));
 
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#{hexColor}>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Item2}:{(int)starTuple.Item3}] {{0}} — {qualName} Выгодная звезда ({{1}} шт.) сработала на награду босса! Начислено +{{1}} круток Награды Босса (мин. качество: {qualName})!</color>",
-                                $"<color=#{hexColor}>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Item2}:{(int)starTuple.Item3}] {{0}} — {starTuple.Item3} Sale Star (x{{1}}) triggered on boss reward! Awarded +{{1}} Boss Reward spin(s) (min. quality: {starTuple.Item3})!</color>",
-                                playerName, starTuple.Item2));
+                                $"<color=#{hexColor}>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Count}:{(int)starTuple.Quality}] {{0}} — {qualName} Выгодная звезда ({{1}} шт.) сработала на награду босса! Начислено +{{1}} круток Награды Босса (мин. качество: {qualName})!</color>",
+                                $"<color=#{hexColor}>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Count}:{(int)starTuple.Quality}] {{0}} — {starTuple.Quality} Sale Star (x{{1}}) triggered on boss reward! Awarded +{{1}} Boss Reward spin(s) (min. quality: {starTuple.Quality})!</color>",
+                                playerName, starTuple.Count));
                         }
                         else
                         {
                             ServerEvents.Broadcast(Localization.Format(
-                                $"<color=#FFCE31>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Item2}] {{0}} — Выгодная звезда ({{1}} шт.) сработала на награду босса! Начислено +{{1}} круток Награды Босса (85% Зелёный / 5% Красный / 10% Босс)!</color>",
-                                $"<color=#FFCE31>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Item2}] {{0}} — Sale Star (x{{1}}) triggered on boss reward! Awarded +{{1}} Boss Reward spin(s) (85% Green / 5% Red / 10% Boss)!</color>",
-                                playerName, starTuple.Item2));
+                                $"<color=#FFCE31>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Count}] {{0}} — Выгодная звезда ({{1}} шт.) сработала на награду босса! Начислено +{{1}} круток Награды Босса (85% Зелёный / 5% Красный / 10% Босс)!</color>",
+                                $"<color=#FFCE31>[ItemRoulette:FreeBossRoll:{ident}:{starTuple.Count}] {{0}} — Sale Star (x{{1}}) triggered on boss reward! Awarded +{{1}} Boss Reward spin(s) (85% Green / 5% Red / 10% Boss)!</color>",
+                                playerName, starTuple.Count));
                         }
                     }
 

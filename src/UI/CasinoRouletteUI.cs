@@ -55,7 +55,7 @@ namespace ItemRoulette.UI
         private bool _isPlacingItemBet;
         private bool _isItemBetActive;
         private int _itemBetTargetNumber;
-        private int _selectedItemIdxIndex;
+        private int _selectedItemListIndex;
         private List<ItemIndex> _playerAvailableItems = new List<ItemIndex>();
 
         // RPC / FSM State
@@ -304,8 +304,8 @@ namespace ItemRoulette.UI
                     _playerAvailableItems.Add(idx);
                 }
             }
-            if (_selectedItemIdxIndex >= _playerAvailableItems.Count)
-                _selectedItemIdxIndex = Mathf.Max(0, _playerAvailableItems.Count - 1);
+            if (_selectedItemListIndex >= _playerAvailableItems.Count)
+                _selectedItemListIndex = Mathf.Max(0, _playerAvailableItems.Count - 1);
         }
 
         private bool ShouldDisplayUI()
@@ -455,9 +455,9 @@ namespace ItemRoulette.UI
                 return;
             }
 
-            if (hasItem && _selectedItemIdxIndex >= 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+            if (hasItem && _selectedItemListIndex >= 0 && _selectedItemListIndex < _playerAvailableItems.Count)
             {
-                ItemIndex idx = _playerAvailableItems[_selectedItemIdxIndex];
+                ItemIndex idx = _playerAvailableItems[_selectedItemListIndex];
                 if (master.inventory != null && master.inventory.GetItemCountEffective(idx) <= 0)
                 {
                     _lastResultSummary = Localization.Get("<color=#FF5555>Выбранного предмета больше нет в инвентаре!</color>", "<color=#FF5555>Selected item is no longer in inventory!</color>");
@@ -496,9 +496,9 @@ namespace ItemRoulette.UI
             _spinRequestInFlight = true;
 
             int itemIdx = -1;
-            if (_isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+            if (_isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count)
             {
-                itemIdx = (int)_playerAvailableItems[_selectedItemIdxIndex];
+                itemIdx = (int)_playerAvailableItems[_selectedItemListIndex];
             }
 
             CasinoSpinRequestMessage request = new CasinoSpinRequestMessage
@@ -689,9 +689,9 @@ namespace ItemRoulette.UI
                 }
             }
 
-            if (_isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+            if (_isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count)
             {
-                string itemName = ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemIdxIndex]);
+                string itemName = ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemListIndex]);
                 if (res.duplicatedItemIndex >= 0)
                 {
                     try
@@ -913,7 +913,7 @@ namespace ItemRoulette.UI
                     int totalMoney = _feltBets.GetTotalMoneyBet();
                     string betStr = totalMoney > 0 ? $"${totalMoney}" : "";
                     string itemStr = _isItemBetActive && _playerAvailableItems.Count > 0
-                        ? Localization.Format(" | Предмет: {0} (на #{1})", " | Item: {0} (on #{1})", ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemIdxIndex]), _itemBetTargetNumber)
+                        ? Localization.Format(" | Предмет: {0} (на #{1})", " | Item: {0} (on #{1})", ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemListIndex]), _itemBetTargetNumber)
                         : "";
                     headerText = Localization.Format("РУЛЕТКА: ВРАЩЕНИЕ...   |   Ставка: {0}{1}", "ROULETTE: SPINNING...   |   Bet: {0}{1}", betStr, itemStr);
                     _topLabelStyle.normal.textColor = new Color(1f, 0.85f, 0.35f);
@@ -1024,9 +1024,9 @@ namespace ItemRoulette.UI
                 Rect indicatorRect = new Rect(cardRect.x, cardRect.yMax - 3, cardRect.width, 3);
                 GUIHelper.DrawRect(indicatorRect, borderColor);
 
-                if (pocket.Number == _itemBetTargetNumber && _isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+                if (pocket.Number == _itemBetTargetNumber && _isItemBetActive && _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count)
                 {
-                    var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(_playerAvailableItems[_selectedItemIdxIndex]), null);
+                    var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(_playerAvailableItems[_selectedItemListIndex]), null);
                     if (tex != null)
                     {
                         Rect ibr = new Rect(cardRect.x + 4, cardRect.y + 4, 22, 22);
@@ -1077,18 +1077,18 @@ namespace ItemRoulette.UI
         private void HandleWindowDrag(Rect dragHandleRect)
         {
             Event evt = Event.current;
-            Vector2 util = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            Vector2 mouseGuiPos = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
 
             if (evt.type == EventType.MouseDown && evt.button == 0 && dragHandleRect.Contains(evt.mousePosition))
             {
                 _isDraggingWindow = true;
-                _dragMouseStart = util;
+                _dragMouseStart = mouseGuiPos;
                 _dragWindowStart = _windowRect.position;
                 evt.Use();
             }
             else if (_isDraggingWindow && Input.GetMouseButton(0))
             {
-                Vector2 delta = util - _dragMouseStart;
+                Vector2 delta = mouseGuiPos - _dragMouseStart;
                 float targetX = Mathf.Clamp(_dragWindowStart.x + delta.x, 0f, Mathf.Max(0f, Screen.width - _windowRect.width));
                 float targetY = Mathf.Clamp(_dragWindowStart.y + delta.y, 0f, Mathf.Max(0f, Screen.height - _windowRect.height));
                 _windowRect.position = new Vector2(targetX, targetY);
@@ -1164,8 +1164,8 @@ namespace ItemRoulette.UI
             bool closeHover = closeBtn.Contains(Event.current.mousePosition);
             Color closeBg = closeHover ? new Color(0.70f, 0.18f, 0.22f, 0.95f) : new Color(0.14f, 0.16f, 0.22f, 0.9f);
             Color closeBorder = closeHover ? new Color(1f, 0.45f, 0.5f, 1f) : new Color(0.42f, 0.35f, 0.4f, 0.75f);
-            Color closeFlashText = closeHover ? Color.white : new Color(0.85f, 0.85f, 0.85f);
-            if (DrawUnifiedButton(closeBtn, "✕", closeBg, closeBorder, closeFlashText, 12, FontStyle.Bold))
+            Color closeText = closeHover ? Color.white : new Color(0.85f, 0.85f, 0.85f);
+            if (DrawUnifiedButton(closeBtn, "✕", closeBg, closeBorder, closeText, 12, FontStyle.Bold))
             {
                 Close();
                 PlaySound("Play_UI_menuClick");
@@ -1207,9 +1207,9 @@ namespace ItemRoulette.UI
             if (HandleFeltCellClick(zeroRect, out int mb)) OnFeltCellClicked(CasinoBetType.StraightNumber, 0, mb);
             if (_feltBets.NumberBets[0] > 0) DrawChipBadge(zeroRect, _feltBets.NumberBets[0]);
             if (_isLifeBetPlaced && _lifeBetType == CasinoBetType.StraightNumber && _lifeBetTarget == 0) DrawLifeBadge(zeroRect);
-            if (_isItemBetActive && _itemBetTargetNumber == 0 && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+            if (_isItemBetActive && _itemBetTargetNumber == 0 && _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count)
             {
-                ItemIndex item = _playerAvailableItems[_selectedItemIdxIndex];
+                ItemIndex item = _playerAvailableItems[_selectedItemListIndex];
                 DrawItemBadge(zeroRect, item);
             }
 
@@ -1240,9 +1240,9 @@ namespace ItemRoulette.UI
                     if (HandleFeltCellClick(nr, out int mbNum)) OnFeltCellClicked(CasinoBetType.StraightNumber, num, mbNum);
                     if (_feltBets.NumberBets[num] > 0) DrawChipBadge(nr, _feltBets.NumberBets[num]);
                     if (_isLifeBetPlaced && _lifeBetType == CasinoBetType.StraightNumber && _lifeBetTarget == num) DrawLifeBadge(nr);
-                    if (_isItemBetActive && _itemBetTargetNumber == num && _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count)
+                    if (_isItemBetActive && _itemBetTargetNumber == num && _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count)
                     {
-                        ItemIndex item = _playerAvailableItems[_selectedItemIdxIndex];
+                        ItemIndex item = _playerAvailableItems[_selectedItemListIndex];
                         DrawItemBadge(nr, item);
                     }
                 }
@@ -1456,14 +1456,14 @@ namespace ItemRoulette.UI
                 Rect pL = new Rect(sideX, curY, arrowW, 26f);
                 if (DrawUnifiedButton(pL, "<", new Color(0.12f, 0.15f, 0.22f, 0.9f), new Color(0.32f, 0.38f, 0.48f, 0.75f), Color.white, 12, FontStyle.Bold))
                 {
-                    _selectedItemIdxIndex = _selectedItemIdxIndex <= 0 ? _playerAvailableItems.Count - 1 : _selectedItemIdxIndex - 1;
+                    _selectedItemListIndex = _selectedItemListIndex <= 0 ? _playerAvailableItems.Count - 1 : _selectedItemListIndex - 1;
                     _confirmSpinPending = false;
                     PlaySound("Play_UI_menuClick");
                 }
                 Rect iBox = new Rect(sideX + arrowW + 3, curY, controlW, 26f);
                 GUIHelper.DrawRect(iBox, new Color(0.12f, 0.15f, 0.22f, 0.9f));
                 GUIHelper.DrawBorder(iBox, _isItemBetActive ? new Color(0.2f, 0.9f, 0.4f) : new Color(0.35f, 0.4f, 0.5f), 1);
-                ItemIndex cur = _playerAvailableItems[_selectedItemIdxIndex];
+                ItemIndex cur = _playerAvailableItems[_selectedItemListIndex];
                 string iName = ChaosEventManager.GetItemName(cur);
                 var (icon, tex, uv) = ItemPoolHelper.ResolveIcon(PickupCatalog.FindPickupIndex(cur), null);
                 Rect ir2 = new Rect(iBox.x + 2, iBox.y + 2, 22f, 22f);
@@ -1473,7 +1473,7 @@ namespace ItemRoulette.UI
                 Rect pR = new Rect(sideX + arrowW + controlW + 6, curY, arrowW, 26f);
                 if (DrawUnifiedButton(pR, ">", new Color(0.12f, 0.15f, 0.22f, 0.9f), new Color(0.32f, 0.38f, 0.48f, 0.75f), Color.white, 12, FontStyle.Bold))
                 {
-                    _selectedItemIdxIndex = _selectedItemIdxIndex >= _playerAvailableItems.Count - 1 ? 0 : _selectedItemIdxIndex + 1;
+                    _selectedItemListIndex = _selectedItemListIndex >= _playerAvailableItems.Count - 1 ? 0 : _selectedItemListIndex + 1;
                     _confirmSpinPending = false;
                     PlaySound("Play_UI_menuClick");
                 }
@@ -1686,7 +1686,7 @@ namespace ItemRoulette.UI
                         _isItemBetActive = true;
                         _isPlacingItemBet = false;
                         PlaySound("Play_UI_coins_gain");
-                        string iName = _playerAvailableItems.Count > 0 && _selectedItemIdxIndex < _playerAvailableItems.Count ? ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemIdxIndex]) : "Item";
+                        string iName = _playerAvailableItems.Count > 0 && _selectedItemListIndex < _playerAvailableItems.Count ? ChaosEventManager.GetItemName(_playerAvailableItems[_selectedItemListIndex]) : "Item";
                         ShowToast(Localization.Format("Предмет [{0}] поставлен на число {1}!", "Item [{0}] bet on number {1}!", iName, targetNumber), new Color(0.3f, 0.9f, 0.4f), 3f);
                     }
                     else

@@ -425,10 +425,10 @@ public static class GUIHelper
             {
                 if (controller != null && controller.mouseCursorSet.pointerObject != null)
                 {
-                    var images = controller.mouseCursorSet.pointerObject.GetComponentInChildren<UnityEngine.UI.Image>();
-                    if (images != null && images.sprite != null && images.sprite.texture != null)
+                    var image = controller.mouseCursorSet.pointerObject.GetComponentInChildren<UnityEngine.UI.Image>();
+                    if (image != null && image.sprite != null && image.sprite.texture != null)
                     {
-                        var sprite = images.sprite;
+                        var sprite = image.sprite;
                         _cursorTexture = sprite.texture;
                         
                         // Extract UV rect
@@ -445,10 +445,10 @@ public static class GUIHelper
                         // Prefers the laid-out RectTransform size, then the sprite's own size when
                         // at most 32 pixels wide, else 24. The clamp keeps the result in 18..26,
                         // so a 48x48 rect draws at 26x26.
-                        if (images.rectTransform != null && images.rectTransform.rect.width > 0)
+                        if (image.rectTransform != null && image.rectTransform.rect.width > 0)
                         {
-                            w = images.rectTransform.rect.width;
-                            h = images.rectTransform.rect.height;
+                            w = image.rectTransform.rect.width;
+                            h = image.rectTransform.rect.height;
                         }
                         else if (r.width > 0f && r.width <= 32f)
                         {
@@ -512,16 +512,16 @@ public static class GUIHelper
             GUI.matrix = Matrix4x4.identity;
             GUI.depth = -5000;
 
-            var rr = new Rect(
+            var cursorRect = new Rect(
                 mp.x - _cursorHotspot.x * _cursorWidth,
                 mp.y - _cursorHotspot.y * _cursorHeight,
                 _cursorWidth,
                 _cursorHeight);
 
-            var cp = GUI.color;
+            var prevColor = GUI.color;
             GUI.color = Color.white;
-            GUI.DrawTextureWithTexCoords(rr, _cursorTexture, _cursorUv);
-            GUI.color = cp;
+            GUI.DrawTextureWithTexCoords(cursorRect, _cursorTexture, _cursorUv);
+            GUI.color = prevColor;
         }
         finally
         {

@@ -117,11 +117,11 @@ namespace ItemRoulette.UI
                 // (1920-740)/2 = 590 and (1080-540)/2 = 270. If the scaled window is larger than
                 // the screen, the position floors at 20 and 30.
                 float scale = GUIHelper.SafeWindowsScale;
-                float gX = _windowRect.width * scale;
-                float gY = _windowRect.height * scale;
+                float scaledWidth = _windowRect.width * scale;
+                float scaledHeight = _windowRect.height * scale;
 
-                float defaultX = Mathf.Max(20f, (Screen.width - gX) / 2f);
-                float defaultY = Mathf.Max(30f, (Screen.height - gY) / 2f);
+                float defaultX = Mathf.Max(20f, (Screen.width - scaledWidth) / 2f);
+                float defaultY = Mathf.Max(30f, (Screen.height - scaledHeight) / 2f);
                 _windowRect.position = new Vector2(defaultX, defaultY);
                 _isWindowPosInitialized = true;
             }
@@ -224,15 +224,15 @@ namespace ItemRoulette.UI
                 // only on MouseDrag. Movement therefore continues even after the pointer leaves
                 // the handle.
                 float scale = GUIHelper.SafeWindowsScale;
-                float gX = _windowRect.width * scale;
-                float gY = _windowRect.height * scale;
+                float scaledWidth = _windowRect.width * scale;
+                float scaledHeight = _windowRect.height * scale;
 
                 Vector2 diff = currentMouse - _dragMouseStart;
                 // Clamps against the scaled size so the whole window stays on screen. Example: a
                 // 1920-wide screen with width 740 at scale 1.5 gives 1110, so x stays within 0 to
                 // 810. A window wider than the screen is pinned to 0.
-                float clampedX = Mathf.Clamp(_dragWindowStart.x + diff.x, 0, Mathf.Max(0, Screen.width - gX));
-                float clampedY = Mathf.Clamp(_dragWindowStart.y + diff.y, 0, Mathf.Max(0, Screen.height - gY));
+                float clampedX = Mathf.Clamp(_dragWindowStart.x + diff.x, 0, Mathf.Max(0, Screen.width - scaledWidth));
+                float clampedY = Mathf.Clamp(_dragWindowStart.y + diff.y, 0, Mathf.Max(0, Screen.height - scaledHeight));
                 _windowRect.position = new Vector2(clampedX, clampedY);
 
                 if (e.type == EventType.MouseDrag)
@@ -336,7 +336,7 @@ namespace ItemRoulette.UI
                     GUIHelper.DrawRect(new Rect(_windowRect.x + 10f, _windowRect.y + 32f, _windowRect.width - 20f, 1f), new Color(0.25f, 0.28f, 0.38f, 0.8f));
 
                     // Session badges
-                    int cycle = Run.instance.stageClearCount + 1;
+                    int stageNumber = Run.instance.stageClearCount + 1;
                     // The stage shown is stageClearCount + 1, so the first stage reads 1. Example
                     // for the time: 125.7 seconds gives 2 minutes and 5 seconds, formatted as
                     // 02:05. Past 99 minutes the minute field grows to three digits.
@@ -346,7 +346,7 @@ namespace ItemRoulette.UI
                     string timeStr = string.Format("{0:D2}:{1:D2}", minutes, seconds);
                     // This one fetch per pass feeds the stats line, the tab counts and the list.
                     var archive = NotificationManager.GetArchiveSnapshot();
-                    string statsStr = Localization.FormatToken("ITEMROULETTE_JOURNAL_STATS", cycle, timeStr, archive.Count);
+                    string statsStr = Localization.FormatToken("ITEMROULETTE_JOURNAL_STATS", stageNumber, timeStr, archive.Count);
                     GUI.Label(new Rect(_windowRect.x + 14f, _windowRect.y + 38f, _windowRect.width - 28f, 18f), statsStr, _badgeStyle);
 
                     // Category Tabs Row

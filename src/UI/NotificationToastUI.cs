@@ -96,7 +96,7 @@ namespace ItemRoulette.UI
                 {
                     // The width is 28% of the screen, clamped to 380–480. A 1920-wide screen gives
                     // 537.6, clamped to 480; a 1280-wide screen gives 358.4, raised to 380.
-                    float banWidth = Mathf.Clamp(Screen.width * 0.28f, 380f, 480f);
+                    float cardWidth = Mathf.Clamp(Screen.width * 0.28f, 380f, 480f);
                     float entryGap = 6f;
                     float currentBottomY = toastBottomReserve;
 
@@ -113,7 +113,7 @@ namespace ItemRoulette.UI
                             continue;
 
                         string bodyText = toast.Entry.Message;
-                        float bodyHeight = _contentStyle.CalcHeight(new GUIContent(bodyText), banWidth - 28f);
+                        float bodyHeight = _contentStyle.CalcHeight(new GUIContent(bodyText), cardWidth - 28f);
                         // Uses the same height rule as journal cards: 18 for the badge line, 4 for
                         // padding, and a minimum of 38.
                         float totalH = Mathf.Max(38f, 18f + bodyHeight + 4f);
@@ -121,7 +121,7 @@ namespace ItemRoulette.UI
                         currentBottomY -= totalH;
 
                         // SlideOffset shifts only x, so sliding never changes the stacking.
-                        Rect cardRect = new Rect(toastMarginX + toast.SlideOffset, currentBottomY, banWidth, totalH);
+                        Rect cardRect = new Rect(toastMarginX + toast.SlideOffset, currentBottomY, cardWidth, totalH);
                         currentBottomY -= entryGap;
 
                         // Card Background

@@ -604,8 +604,8 @@ namespace ItemRoulette.UI
                     _currentScrollX = Mathf.Lerp(0f, _targetScrollX, easeT);
 
                     // Перетаскиваем динамический прямоугольник колеса для точного отслеживания на любых разрешениях экрана
-                    Rect currentRouleteWrapper = GetInventoryFieldRect(RoR2.UI.HUD.readOnlyInstanceList.Count > 0 ? RoR2.UI.HUD.readOnlyInstanceList[0] : null);
-                    float boxWidth = currentRouleteWrapper.width - 16f;
+                    Rect currentRouletteRect = GetInventoryFieldRect(RoR2.UI.HUD.readOnlyInstanceList.Count > 0 ? RoR2.UI.HUD.readOnlyInstanceList[0] : null);
+                    float boxWidth = currentRouletteRect.width - 16f;
 
                     int centeredSlot = Mathf.FloorToInt((_currentScrollX + boxWidth / 2f) / SlotWidth);
                     if (centeredSlot != _lastTickedSlot)
@@ -1014,13 +1014,13 @@ namespace ItemRoulette.UI
             if (msg.decision == 0)
             {
                 bool isEquipmentItem = _wonItem != null && _wonItem.PickupDef != null && _wonItem.PickupDef.equipmentIndex != EquipmentIndex.None;
-                bool isLunarItemToo = _wonItem != null && _wonItem.IsLunarItem;
+                bool isLunarItem = _wonItem != null && _wonItem.IsLunarItem;
                 string itemName = _wonItem?.LocalizedName ?? "";
                 FinishVoidDecision();
 
                 if (isEquipmentItem)
                     ShowToast(Localization.Format("<color=#E58238>[СНАРЯЖЕНИЕ] Экипировано: {0}!</color>", "<color=#E58238>[EQUIPMENT] Equipped: {0}!</color>", itemName), ItemPoolHelper.ColorEquipment, 3.5f);
-                else if (isLunarItemToo)
+                else if (isLunarItem)
                     ShowToast(Localization.Format("<color=#38BDF8>[ЛУНА] Принята ересь: {0}!</color>", "<color=#38BDF8>[LUNAR] Embraced heresy: {0}!</color>", itemName), ItemPoolHelper.ColorLunar, 3.5f);
                 else
                     ShowToast(Localization.Format("<color=#BF58FF>[БЕЗДНА] Принято заражение: {0}!</color>", "<color=#BF58FF>[VOID] Embraced corruption: {0}!</color>", itemName), ItemPoolHelper.ColorVoid, 3.5f);
@@ -1734,8 +1734,8 @@ namespace ItemRoulette.UI
                         : (_spinTierType == RouletteTierType.LunarVoid
                         ? Localization.Get("АНОМАЛИЯ", "ANOMALY")
                         : (_spinTierType == RouletteTierType.BossReward ? Localization.Get("НАГРАДА БОССА", "BOSS REWARD") : Localization.Get("РУЛЕТКА", "ROULETTE")));
-                    var rewardAchievementBadge = (_wonItem != null && _wonItem.UpgradedByChanceDoll) ? Localization.Get(" <color=#38E54D>[КУКЛА УДАЧИ ★]</color>", " <color=#38E54D>[CHANCE DOLL ★]</color>") : "";
-                    statusMsg = Localization.Format("{0}{1}: ВЫПАЛО {2} ({3}){4}{5}   |   След. [{6}]: {7}{8}{9}", "{0}{1}: WON {2} ({3}){4}{5}   |   Next [{6}]: {7}{8}{9}", autoBadge, badge, wonName, tierLabel, rewardAchievementBadge, chaosPart, ModConfig.HotkeyKey, costPart, voidNextPart, autoNextBadge);
+                    var chanceDollBadge = (_wonItem != null && _wonItem.UpgradedByChanceDoll) ? Localization.Get(" <color=#38E54D>[КУКЛА УДАЧИ ★]</color>", " <color=#38E54D>[CHANCE DOLL ★]</color>") : "";
+                    statusMsg = Localization.Format("{0}{1}: ВЫПАЛО {2} ({3}){4}{5}   |   След. [{6}]: {7}{8}{9}", "{0}{1}: WON {2} ({3}){4}{5}   |   Next [{6}]: {7}{8}{9}", autoBadge, badge, wonName, tierLabel, chanceDollBadge, chaosPart, ModConfig.HotkeyKey, costPart, voidNextPart, autoNextBadge);
                     _topLabelStyle.normal.textColor = _wonItem != null ? _wonItem.RarityColor : Color.yellow;
                 }
 
@@ -1755,11 +1755,11 @@ namespace ItemRoulette.UI
 
                 for (int i = 0; i < _reelItems.Count; i++)
                 {
-                    float soughtX = (i * SlotWidth) - _currentScrollX;
+                    float cardX = (i * SlotWidth) - _currentScrollX;
                     // CULLING OPTIMIZATION: skip rendering items that are outside the visible wrapper bounds!
-                    if (soughtX + CardWidth < -10f || soughtX > wheelWidth + 10f) continue;
+                    if (cardX + CardWidth < -10f || cardX > wheelWidth + 10f) continue;
 
-                    Rect slotRect = new Rect(soughtX, cardY, CardWidth, CardHeight);
+                    Rect slotRect = new Rect(cardX, cardY, CardWidth, CardHeight);
                     var item = _reelItems[i];
 
                     bool isChaosEvent = item.ChaosPolarity != ChaosPolarity.Neutral;
@@ -1802,7 +1802,7 @@ namespace ItemRoulette.UI
                         float badgeY = slotRect.y + 4;
                         Rect badgeRect = new Rect(badgeX, badgeY, badgeW, badgeH);
 
-                        Color diamondBg = item.ChaosPolarity == ChaosPolarity.Good
+                        Color questionColor = item.ChaosPolarity == ChaosPolarity.Good
                             ? new Color(1f, 0.92f, 0.25f, 1f)
                             : new Color(1f, 0.35f, 0.38f, 1f);
 
@@ -1823,7 +1823,7 @@ namespace ItemRoulette.UI
                         GUI.Label(new Rect(badgeRect.x, badgeRect.y - 1, badgeW, badgeH), "?", _questionMarkStyle);
                         GUI.Label(new Rect(badgeRect.x, badgeRect.y + 1, badgeW, badgeH), "?", _questionMarkStyle);
 
-                        _questionMarkStyle.normal.textColor = diamondBg;
+                        _questionMarkStyle.normal.textColor = questionColor;
                         GUI.Label(badgeRect, "?", _questionMarkStyle);
 
                         GUI.matrix = oldMatrix;
@@ -1862,10 +1862,10 @@ namespace ItemRoulette.UI
 
                     if (isChaosEvent)
                     {
-                        Color authenticEdgeColor = item.ChaosPolarity == ChaosPolarity.Good
+                        Color chaosEdgeColor = item.ChaosPolarity == ChaosPolarity.Good
                             ? new Color(0.25f, 0.85f, 0.35f, 0.9f)
                             : new Color(0.95f, 0.25f, 0.3f, 0.9f);
-                        GUIHelper.DrawBorder(slotRect, authenticEdgeColor, 1);
+                        GUIHelper.DrawBorder(slotRect, chaosEdgeColor, 1);
                         continue;
                     }
 
