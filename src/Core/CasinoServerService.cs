@@ -217,7 +217,7 @@ namespace ItemRoulette.Core
                 if (!isAlive || (body != null && !body.isPlayerControlled))
                 {
                     res.success = false;
-                    res.rejectReason = (byte)3; // Dead
+                    res.rejectReason = 3; // Dead
                     res.updatedPlayerMoney = master.money;
                     return res;
                 }
@@ -276,7 +276,7 @@ namespace ItemRoulette.Core
             }
 
             var clientConfig = master.playerCharacterMasterController != null ? master.playerCharacterMasterController.networkUser : null;
-            uint clientLunars = (uint)(clientConfig != null ? clientConfig.lunarCoins : 0);
+            uint clientLunars = clientConfig != null ? clientConfig.lunarCoins : 0;
 
             int lunarCost = CasinoRouletteHelper.CalculateMultiBetLunarCost(nonLifeBetCount);
             if (lunarCost > 0 && clientLunars < lunarCost)
@@ -324,7 +324,7 @@ namespace ItemRoulette.Core
                 var chaosChances = ChaosEventManager.CalculateChances(master, false);
                 rolledChaos = ChaosEventManager.RollEvent(chaosChances, null);
                 var chaosDef = ChaosEventManager.GetDefinition(rolledChaos);
-                rolledPolarity = chaosDef != null ? (ChaosPolarity)chaosDef.Polarity : ChaosPolarity.None;
+                rolledPolarity = chaosDef != null ? chaosDef.Polarity : ChaosPolarity.None;
             }
             catch { }
 

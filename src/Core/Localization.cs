@@ -35,7 +35,7 @@ namespace ItemRoulette.Core
             get
             {
                 // Ручная настройка переопределяет авто-детекцию RoR2.Language.
-                var mode = (ModLanguage)(ModConfig.LanguageSetting != null ? (int)ModConfig.LanguageSetting.Value : 0);
+                var mode = ModConfig.LanguageSetting != null ? ModConfig.LanguageSetting.Value : ModLanguage.Auto;
                 if (mode == ModLanguage.Russian)
                     return true;
                 if (mode == ModLanguage.English)

@@ -53,7 +53,7 @@ namespace ItemRoulette.Core
 
             // All modes start from the rounded base; with base 40 and three paid spins, 10 percent
             // gives 52, an exponential factor of 1.5 gives 135, and an increment of 5 gives 55.
-            if (ModConfig.CostScalingMode.Value == 0) // Percentage
+            if (ModConfig.CostScalingMode.Value == CostFormula.LinearPercent) // Percentage
             {
                 float percentIncrease = Mathf.Max(0f, ModConfig.RollCostIncreasePercent.Value);
                 float multiplier = 1f + (percentIncrease / 100f) * paidRollsThisStage;

@@ -752,8 +752,8 @@ namespace ItemRoulette.Core
             result.rejectReason = 0;
             result.pickupIndex = rolledEntry.PickupIndex.value;
             result.tierType = (byte)rolledEntry.TierType;
-            result.itemIndex = (int)(rolledEntry.PickupDef != null ? (int)rolledEntry.PickupDef.itemIndex : -1);
-            result.equipIndex = (int)(rolledEntry.PickupDef != null ? (int)rolledEntry.PickupDef.equipmentIndex : -1);
+            result.itemIndex = rolledEntry.PickupDef != null ? (int)rolledEntry.PickupDef.itemIndex : -1;
+            result.equipIndex = rolledEntry.PickupDef != null ? (int)rolledEntry.PickupDef.equipmentIndex : -1;
             result.qualityTier = (byte)rolledEntry.QualityTier;
             result.chaosEvent = (byte)rolledEntry.ChaosEvent;
             result.chaosPolarity = (byte)rolledEntry.ChaosPolarity;
@@ -806,7 +806,7 @@ namespace ItemRoulette.Core
                     if (entry.PickupDef.itemIndex != ItemIndex.None)
                     {
                         master.inventory?.GiveItemPermanent(entry.PickupDef.itemIndex, 1);
-                        // G2: Показать уведомление о получении на клиенте
+                        // Показать уведомление о получении на клиенте
                         if (NetworkHelper.IsLocalMaster(master))
                         {
                             try
@@ -820,7 +820,7 @@ namespace ItemRoulette.Core
                     else if (entry.PickupDef.equipmentIndex != EquipmentIndex.None)
                     {
                         RouletteManager.ExecuteGrantEquipmentServer(master, entry.PickupDef.equipmentIndex);
-                        // G2: Показать уведомление о получении на клиенте
+                        // Показать уведомление о получении на клиенте
                         if (NetworkHelper.IsLocalMaster(master))
                         {
                             try
@@ -884,14 +884,14 @@ namespace ItemRoulette.Core
                 }
                 else
                 {
-                    bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == 4;
+                    bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == (byte)RouletteTierType.Lunar;
                     var chosenTier = isLunarVoid ? RouletteTierType.Lunar : RouletteTierType.Void;
                     newEntry = ItemPoolHelper.RollRandomEntry(null, null, chosenTier, master);
                 }
 
                 if (newEntry == null || newEntry.PickupDef == null)
                 {
-                    bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == 4;
+                    bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == (byte)RouletteTierType.Lunar;
                     newEntry = currentEntry ?? (isLunarVoid ? CustomRoulettePool.CreateLunarChestPool().Roll(null, master) : CustomRoulettePool.CreateHighTierPylonPool().Roll(null, master));
                 }
 
@@ -899,7 +899,7 @@ namespace ItemRoulette.Core
                 state.InVoidDecision = true;
 
                 result.success = true;
-                result.newPickupIndex = newEntry != null ? (int)newEntry.PickupIndex.value : (currentEntry != null ? (int)currentEntry.PickupIndex.value : 0);
+                result.newPickupIndex = newEntry != null ? newEntry.PickupIndex.value : (currentEntry != null ? currentEntry.PickupIndex.value : 0);
                 result.newQualityTier = newEntry != null ? (byte)newEntry.QualityTier : (byte)0;
                 result.pendingVoidRolls = state.PendingVoidRollsAvailable;
             }
@@ -914,7 +914,7 @@ namespace ItemRoulette.Core
                 }
                 else
                 {
-                    if (ModConfig.VoidDeclineCostType.Value == 0)
+                    if (ModConfig.VoidDeclineCostType.Value == VoidDeclineCostMode.LunarCoins)
                     {
                         int costCoins = ModConfig.VoidDeclineLunarCoinsCost.Value;
                         if (networkUser == null || networkUser.lunarCoins < (uint)costCoins)
@@ -927,7 +927,7 @@ namespace ItemRoulette.Core
                     }
                     else
                     {
-                        bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == 4;
+                        bool isLunarVoid = (state.PendingVoidEntry?.IsLunarItem ?? false) || msg.tierType == (byte)RouletteTierType.Lunar;
                         ItemRoulette.Hooks.CursePenaltyHooks.ApplyCursePenaltyServer(master, state.PendingVoidEntry?.LocalizedName ?? "", isLunarVoid);
                     }
                 }
