@@ -275,8 +275,8 @@ namespace ItemRoulette.Core
                 return res;
             }
 
-            var clientConfig = master.playerCharacterMasterController != null ? master.playerCharacterMasterController.networkUser : null;
-            uint clientLunars = clientConfig != null ? clientConfig.lunarCoins : 0;
+            var networkUser = master.playerCharacterMasterController != null ? master.playerCharacterMasterController.networkUser : null;
+            uint clientLunars = networkUser != null ? networkUser.lunarCoins : 0;
 
             int lunarCost = CasinoRouletteHelper.CalculateMultiBetLunarCost(nonLifeBetCount);
             if (lunarCost > 0 && clientLunars < lunarCost)
@@ -306,9 +306,9 @@ namespace ItemRoulette.Core
             }
 
             // 2.1 Deduct Lunar Coins
-            if (lunarCost > 0 && clientConfig != null)
+            if (lunarCost > 0 && networkUser != null)
             {
-                clientConfig.DeductLunarCoins((uint)lunarCost);
+                networkUser.DeductLunarCoins((uint)lunarCost);
             }
 
             // 3. Roll Roulette
@@ -396,11 +396,11 @@ namespace ItemRoulette.Core
             if (req.isLifeBet)
             {
                 lifeBetSurvived = CasinoRouletteHelper.DoesBetWin((CasinoBetType)req.betType, req.targetNumber, winningNum, out int lifeMult);
-                uint baseHpIncrease = CasinoRouletteHelper.CalculateLifeBetPrice(master).Item1;
+                uint lifeBetPrice = CasinoRouletteHelper.CalculateLifeBetPrice(master).Item1;
                 if (lifeBetSurvived)
                 {
                     int finalMult = lifeMult > 0 ? lifeMult : 2;
-                    lifeBetJackpot = (uint)((long)baseHpIncrease * finalMult);
+                    lifeBetJackpot = (uint)((long)lifeBetPrice * finalMult);
                 }
             }
 

@@ -695,16 +695,16 @@ namespace ItemRoulette.Core
             if (isForcedChaos)
             {
                 rolledEntry.ChaosEvent = selectedChaos;
-                var prtDef = ChaosEventManager.GetDefinition(selectedChaos);
-                rolledEntry.ChaosPolarity = prtDef?.Polarity ?? default(ChaosPolarity);
+                var chaosDef = ChaosEventManager.GetDefinition(selectedChaos);
+                rolledEntry.ChaosPolarity = chaosDef?.Polarity ?? default(ChaosPolarity);
             }
 
             bool upgradedByDoll = RouletteManager.Instance.TryUpgradeWithChanceDoll(master, ref rolledEntry, out string oldItemNameDoll, out float chanceDollChanceVal, out int chanceDollCountVal);
 
-            bool isVoidOrLunar = rolledEntry.IsVoidItem;
+            bool isVoidItem = rolledEntry.IsVoidItem;
             bool isLunarItem = rolledEntry.IsLunarItem;
             bool isEquipment = rolledEntry.PickupDef != null && rolledEntry.PickupDef.equipmentIndex != EquipmentIndex.None;
-            bool hasVoidUpgrade = isVoidOrLunar && RouletteManager.HasItemInInventory(master, rolledEntry.PickupDef?.itemIndex ?? ItemIndex.None);
+            bool hasVoidUpgrade = isVoidItem && RouletteManager.HasItemInInventory(master, rolledEntry.PickupDef?.itemIndex ?? ItemIndex.None);
 
             bool stopForDecision = false;
             if (!requestLunarVoid)
@@ -713,7 +713,7 @@ namespace ItemRoulette.Core
                 {
                     stopForDecision = true;
                 }
-                else if (!isEquipment && isVoidOrLunar && !hasVoidUpgrade && ModConfig.EnableVoidCorruptChoice.Value)
+                else if (!isEquipment && isVoidItem && !hasVoidUpgrade && ModConfig.EnableVoidCorruptChoice.Value)
                 {
                     stopForDecision = true;
                 }
