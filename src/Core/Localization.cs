@@ -190,19 +190,7 @@ namespace ItemRoulette.Core
         /// </summary>
         public static string Format(string ru, string en, params object[] args)
         {
-            if (!String.IsNullOrEmpty(ru) && ru.StartsWith("ITEMROULETTE_")) {
-                var tokenFmt = Get(ru, en, en);
-                try
-                {
-                    return string.Format(tokenFmt, args);
-                }
-                catch
-                {
-                    return tokenFmt;
-                }
-            }
-
-            var fmt = IsRussian ? ru : en;
+            var fmt = !String.IsNullOrEmpty(ru) && ru.StartsWith("ITEMROULETTE_") ? Get(ru, en, en) : (IsRussian ? ru : en);
             try
             {
                 return string.Format(fmt, args);

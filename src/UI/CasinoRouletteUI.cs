@@ -862,10 +862,7 @@ namespace ItemRoulette.UI
                 {
                     DrawTopReelBanner(hud);
                 }
-                else
-                {
-                    DrawToastNotification(RouletteUI.GetInventoryFieldRect(hud));
-                }
+                else DrawToastNotification(RouletteUI.GetInventoryFieldRect(hud));
 
                 if (_isWindowOpen)
                 {

@@ -398,7 +398,7 @@ public static class GUIHelper
         var previousTexture = _cursorTexture;
         if (TryLoadNativeRoR2Cursor())
         {
-            if (previousTexture != null && !_isNativeCursorLoaded && previousTexture != _cursorTexture)
+            if (previousTexture != null)
             {
                 Object.Destroy(previousTexture);
             }
