@@ -151,8 +151,8 @@ namespace ItemRoulette.Core
 
             void TryAdd(EquipmentIndex eqIndex, bool allowed)
             {
-                if (!allowed) return;
                 if (eqIndex == EquipmentIndex.None || !seen.Add(eqIndex)) return;
+                if (!allowed) return;
 
                 var pi = PickupCatalog.FindPickupIndex(eqIndex);
                 if (pi != PickupIndex.none)
@@ -401,7 +401,7 @@ namespace ItemRoulette.Core
                 {
                     foreach (var pi in Run.instance.availableLunarEquipmentDropList)
                     {
-                        if (IsLunarPickupAllowed(pi))
+                        if (IsLunarPickupAllowed(pi, forceIncludeEquipment))
                         {
                             if (!filteredList.Contains(pi))
                             {
@@ -437,7 +437,7 @@ namespace ItemRoulette.Core
             return filteredList.Count > 0 ? filteredList : null;
         }
 
-        public static bool IsLunarPickupAllowed(PickupIndex pickupIndex)
+        public static bool IsLunarPickupAllowed(PickupIndex pickupIndex, bool forceIncludeEquipment = false)
         {
             var pickupDef = PickupCatalog.GetPickupDef(pickupIndex);
             if (pickupDef == null) return false;
@@ -581,7 +581,7 @@ namespace ItemRoulette.Core
             }
             else if (pickupDef.equipmentIndex != EquipmentIndex.None)
             {
-                if (!ItemRoulette.Configuration.ModConfig.IncludeLunarEquipment.Value) return false;
+                if (!forceIncludeEquipment && !ItemRoulette.Configuration.ModConfig.IncludeLunarEquipment.Value) return false;
 
                 var equipmentDef = EquipmentCatalog.GetEquipmentDef(pickupDef.equipmentIndex);
                 if (equipmentDef != null)

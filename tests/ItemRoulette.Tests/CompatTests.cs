@@ -105,6 +105,14 @@ namespace ItemRoulette.Tests
             var equipment = EquipmentCatalog.GetEquipmentDef(TestSupport.Player().inventory.currentEquipmentIndex);
             Assert.NotNull(equipment?.passiveBuffDef);
             Assert.Empty(Items());
+
+            // A spin of the aspects' own tier draws only the aspects left allowed.
+            foreach (var option in new[] { "WeightCommon 0", "WeightUncommon 0", "WeightLegendary 0", "WeightBoss 0", "IncludeVoid false", "IncludeLunar false",
+                "VanillaAspectsPoolMode DedicatedTier", "EnableEquipmentDropChoice false", "AllowAspectLightning false", "AllowAspectIce false",
+                "AllowAspectMalachite false", "AllowAspectCelestine false", "AllowAspectMending false", "AllowAspectPerfected false", "AllowAspectVoid false" })
+                host.Execute("option " + option);
+            Spin(host);
+            Assert.Equal(RoR2Content.Equipment.AffixRed.equipmentIndex, TestSupport.Player().inventory.currentEquipmentIndex);
         }
     }
 }

@@ -107,6 +107,13 @@ namespace ItemRoulette.Tests
             Assert.Equal(1, TestSupport.State(2).FreeLunarRollsAvailable);
             Assert.Equal(3u, GameRun.Player(1).networkUser.lunarCoins);
             Assert.Empty(Interactables.Droplets);
+
+            // With every lunar item switched off, the pod's spin still draws lunar equipment.
+            foreach (var p in typeof(ModConfig).GetProperties().Where(p => p.GetValue(null) is BepInEx.Configuration.ConfigEntry<bool> e && e.Definition.Section == "03c. Item Pools - Lunar Items"))
+                ((BepInEx.Configuration.ConfigEntry<bool>)p.GetValue(null)).Value = false;
+            host.Execute("key B");
+            host.Execute("wait 8");
+            Assert.True(EquipmentCatalog.GetEquipmentDef(TestSupport.State(1).PendingVoidEntry.PickupDef.equipmentIndex).isLunar);
         }
 
         [Fact]
