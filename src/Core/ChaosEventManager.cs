@@ -1208,6 +1208,7 @@ namespace ItemRoulette.Core
                 return;
             }
 
+            RouletteManager.GetServerState(master).PendingLunarVoidSpins++;
             var action = new ClientEventMessage
             {
                 kind = (byte)ClientEventKind.MandatoryLunarVoidSpin

@@ -204,6 +204,7 @@ namespace ItemRoulette.Core
         public int VoidRerollsUsed;
         public int PaidCostForVoidSpin;
         public bool CurrentDecisionIsLunarVoid;
+        public int PendingLunarVoidSpins;
         public RouletteItemEntry PendingAward;
         public int PendingAwardPaidCost;
         public bool PendingAwardUpgradedByDoll;

@@ -559,6 +559,13 @@ namespace ItemRoulette.Core
 
             if (requestLunarVoid)
             {
+                if (state.PendingLunarVoidSpins <= 0)
+                {
+                    Debug.LogWarning($"[ItemRoulette] SpinRequest rejected: Player '{PlayerUtil.GetMasterIdentifier(master)}' has no Void / Lunar spin pending.");
+                    result.success = false;
+                    result.rejectReason = 2; // no_pending_void
+                    return result;
+                }
                 isFree = true;
                 forcedTier = RouletteTierType.LunarVoid;
                 cost = 0;
@@ -690,6 +697,10 @@ namespace ItemRoulette.Core
                         state.DeductFirstFreeRoll();
                     }
                 }
+            }
+            else
+            {
+                state.PendingLunarVoidSpins--;
             }
 
             if (isForcedChaos)
